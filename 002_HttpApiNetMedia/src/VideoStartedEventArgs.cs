@@ -1,0 +1,10 @@
+namespace HttpApiNetMedia
+{
+    using System;
+
+    /// <summary> Holds the *ValueOrRecordId*Started event metadata </summary>
+    public class VideoStartedEventArgs
+        : EventArgs
+    {
+    }
+}

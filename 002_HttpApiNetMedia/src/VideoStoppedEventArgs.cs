@@ -1,0 +1,10 @@
+namespace HttpApiNetMedia
+{
+    using System;
+
+    /// <summary> Holds the *ValueOrRecordId*Stopped event metadata </summary>
+    public class VideoStoppedEventArgs
+        : EventArgs
+    {
+    }
+}

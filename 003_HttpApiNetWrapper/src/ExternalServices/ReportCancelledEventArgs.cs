@@ -1,0 +1,9 @@
+namespace HttpApiNetWrapper.ExternalServices
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    public class ReportCancelledEventArgs
+    {
+    }
+}
