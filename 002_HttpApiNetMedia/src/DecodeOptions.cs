@@ -11,7 +11,7 @@ public class DecodeOptions {
     /// </summary>
     public static DecodeOptions Default = new DecodeOptions
     {
-        Format = OutputColorFormat.FF_RGBA,
+        Format = OutputColorFormat.BGRA,
         ScaleFactor = 1,
         X = 0,
         Y = 0

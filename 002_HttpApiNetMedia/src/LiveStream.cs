@@ -260,17 +260,18 @@ public class LiveStream : Stream {
                         break;
                     }
                     try {
-                        if(SampleType.VcaData == item.Type)  {
+                        if(SampleType.Vca == item.Type)  {
                             ProcessVcaSample(item.SampleData);
                             continue;
                         }
 
-                        if(SampleType.NetStream != item.Type)  {
+                        if(SampleType.Video != item.Type)  {
                             continue;
                         }
 
                         var dcW = 0;
                         var dcH = 0;
+                        decodedFrameBuffer.Size = DefaultSampleBufferSize;
                         if(!decContext.Decode(item, ref decodedFrameBuffer, ref dcW, ref dcH)) {
                             continue;
                         }
@@ -281,7 +282,7 @@ public class LiveStream : Stream {
                         // Wait() blocks until handlers finish, since the next decode reuses
                         // decodedFrameBuffer.
                         OnVideoSampleConverted(new VideoSampleConvertedEventArgs(dcW, dcH, item.Header2.Time, decodedFrameBuffer,
-                            DecodedFormatType.QLTW3_FF_RGBA)).Wait();
+                            (DecodedFormatType)decodeOptions.Format)).Wait();
                     }
                     catch (Exception ex) {
                         DefaultLog.Error(ex);

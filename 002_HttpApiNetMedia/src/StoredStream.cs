@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using FFmpegDecoderHelper;
 using HttpApiNetWrapper;
 using HttpApiNetWrapper.EmbeddedHelpers;
 using HttpApiNetWrapper.Functional;
@@ -51,7 +50,7 @@ namespace HttpApiNetMedia
             base.Start(decodeOptions);
         }
 
-        public virtual void Next()
+        public override void Next()
         {
             lock (_sync)
             {
@@ -67,7 +66,7 @@ namespace HttpApiNetMedia
             base.Next();
         }
 
-        public virtual void Previous()
+        public override void Previous()
         {
             lock (_sync)
             {
@@ -109,7 +108,7 @@ namespace HttpApiNetMedia
                             break;
                         case 1:
                             {
-                                var request = new MultipartRequest2(client, multipartInChunkOfManyMessages: true, allocatorFn: BufferHelpersU.Rent);
+                                var request = new MultipartRequest2(client, compliantMultipart: true, allocator: BufferHelpersU.Rent);
                                 try
                                 {
                                     Uri requestUri = null;
@@ -349,7 +348,7 @@ namespace HttpApiNetMedia
                             if (_permanentCancel.IsCancellationRequested)
                                 break;
 
-                            if (rsi.H2.Header.Type == SampleType.Statistics)
+                            if (rsi.H2.Header.Type == SampleType.Vca)
                             {
                                 await ProcessVcaSample(rsi);
                                 continue;
@@ -381,7 +380,7 @@ namespace HttpApiNetMedia
                                                           {
                                                               Sample = BufferHelpersU.Rent(25165824),
                                                               Time = rsi.H2.Time,
-                                                              Format = DecodedFormatType.Rgb32
+                                                              Format = (DecodedFormatType)o2.Format
                                                           };
                                     convertedSamples.Add(convertedSample);
 

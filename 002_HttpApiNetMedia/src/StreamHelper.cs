@@ -9,21 +9,21 @@ namespace HttpApiNetMedia
             // Only these four codecs are mapped to a decoder; any other value throws before Init
             // is called.
             switch (h2.Codec) {
-                case SampleCodec.Avc1:
+                case SampleCodec.H264:
                     // Each codec is passed to the decoder's Init as a fixed unsigned numeric
                     // identifier.
                     decoder.Init(2u);
                     break;
 
-                case SampleCodec.Hev1:
+                case SampleCodec.H265:
                     decoder.Init(7u);
                     break;
 
-                case SampleCodec.Svac:
+                case SampleCodec.JPEG:
                     decoder.Init(5u);
                     break;
 
-                case SampleCodec.Mjpg:
+                case SampleCodec.MPEG4:
                     decoder.Init(1u);
                     break;
 

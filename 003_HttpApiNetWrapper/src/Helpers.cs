@@ -36,7 +36,7 @@ namespace HttpApiNetWrapper
         }
 
 
-        public static Exception MostInnerException(Exception ex)
+        public static Exception MostInnerException(this Exception ex)
         {
             // Walks at most three levels down and returns the deepest one that exists; a null
             // input returns null.

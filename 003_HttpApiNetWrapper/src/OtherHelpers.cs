@@ -30,7 +30,7 @@ namespace HttpApiNetWrapper
         /// Handler exceptions are reported through the instance and never reach the caller; a null
         /// handler does nothing.
         /// </summary>
-        public static async Task InvokeHandlerEx<T>(ISomethingWithGenericLog instance, AsyncEventHandler<T> handler, T args) 
+        public static async Task InvokeHandlerEx<T>(this ISomethingWithGenericLog instance, AsyncEventHandler<T> handler = null, T args = default(T))
         {
             try
             {

@@ -166,7 +166,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanPanTilt);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PanTilt);
             }
         }
 
@@ -179,7 +179,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanZoom);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.Zoom);
             }
         }
 
@@ -191,7 +191,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanFocus);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.Focus);
             }
         }
 
@@ -203,7 +203,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanAutoFocus);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.AutoFocus);
             }
         }
 
@@ -215,7 +215,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanIris);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.Iris);
             }
         }
 
@@ -227,7 +227,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanAutoIris);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.AutoIris);
             }
         }
 
@@ -239,7 +239,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanOverwritePreset);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetOverWrite);
             }
         }
 
@@ -251,7 +251,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanAddPreset);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetAdd);
             }
         }
 
@@ -263,7 +263,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanRemovePreset);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetRemove);
             }
         }
 
@@ -275,7 +275,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanActivatePreset);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetActivate);
             }
         }
 
@@ -287,7 +287,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanManagePTZTours);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.ManageTours);
             }
         }
 
@@ -299,7 +299,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.CanControlPTZTours);
+                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.ControlTours);
             }
         }
 
@@ -385,20 +385,20 @@ namespace Vms.Client
         /// <summary>
         ///  Метод, используемый для получения размера архива (в миллисекундах) для каждого интервала записи.
         /// </summary>
-        /// <param name="archiveStreamType">Демонстрируемый тип (ArchiveStreamType.kArchiveCommon или ArchiveStreamType.kArchiveEvents).</param>
+        /// <param name="archiveStreamType">Демонстрируемый тип (ArchiveStreamType.Main или ArchiveStreamType.Substream).</param>
         /// <returns></returns>
         public async Task<IReadOnlyCollection<Range>> GetArchiveBoundariesAsync(ArchiveStreamType archiveStreamType)
         {
             // Events are read from the thumbnail archives; common and VMD-alarm both map to the
             // main stream.
             WrapperStreams archiveType;
-            if (archiveStreamType == ArchiveStreamType.kArchiveEvents)
+            if (archiveStreamType == ArchiveStreamType.Substream)
             {
-                archiveType = WrapperStreams.kStreamThumbnails;
+                archiveType = WrapperStreams.Substream;
             }
             else //kArchiveCommon и kArchiveVMDAlarm
             {
-                archiveType = WrapperStreams.kStreamMain;
+                archiveType = WrapperStreams.Primary;
             }
 
             List<Range> ranges = new List<Range>();
@@ -610,7 +610,7 @@ namespace Vms.Client
         /// </summary>
         internal void StartStoredStream(bool isMain, Int64 time, double speed)
         {
-            UpdateArchiveBoundaries(WrapperStreams.kStreamMain);
+            UpdateArchiveBoundaries(WrapperStreams.Primary);
             Int64 archiveDists = Int64.MaxValue;
             Archive archMin = null;
 
@@ -637,7 +637,7 @@ namespace Vms.Client
                     _storedStreamMain.Start(time, speed, HttpApiNetMedia.DecodeOptions.Default);
                 }
             };
-            foreach (var pair in _archiveBoundaries[WrapperStreams.kStreamMain])
+            foreach (var pair in _archiveBoundaries[WrapperStreams.Primary])
             {
                 var archive = pair.Key;
                 var boundary = pair.Value;
@@ -788,14 +788,14 @@ namespace Vms.Client
             StreamType streamType = default(StreamType);
             switch (exportDescription.ArchiveStreamType)
             {
-                case ArchiveStreamType.kArchiveCommon:
-                    streamType = StreamType.kStreamTypeMain;
+                case ArchiveStreamType.Main:
+                    streamType = StreamType.MainStream;
                     break;
-                case ArchiveStreamType.kArchiveEvents:
-                    streamType = StreamType.kStreamTypeSubstream;
+                case ArchiveStreamType.Substream:
+                    streamType = StreamType.SubStream;
                     break;
-                case ArchiveStreamType.kArchiveVMDAlarm:
-                    streamType = StreamType.kStreamTypeThumbnails;
+                case ArchiveStreamType.Edge:
+                    streamType = StreamType.Edge;
                     break;
             }
             DateTime EpochTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -816,16 +816,16 @@ namespace Vms.Client
             string severityNative;
             switch (severity)
             {
-                case BookmarkSeverity.info:
+                case BookmarkSeverity.Info:
                     severityNative = "info";
                     break;
-                case BookmarkSeverity.low:
+                case BookmarkSeverity.Low:
                     severityNative = "low";
                     break;
-                case BookmarkSeverity.normal:
+                case BookmarkSeverity.Normal:
                     severityNative = "normal";
                     break;
-                case BookmarkSeverity.high:
+                case BookmarkSeverity.High:
                     severityNative = "high";
                     break;
                 // Any value not listed maps to "critical".
@@ -845,7 +845,7 @@ namespace Vms.Client
         public async Task<IEnumerable<IBookmark>> GetBookmarksAsync(DateTime from, DateTime to, BookmarkOrder orderBy, int limit)
         {
             string sortOrderNative;
-            if (orderBy == BookmarkOrder.olderFirst)
+            if (orderBy == BookmarkOrder.OlderFirst)
             {
                 sortOrderNative = "olderFirst";
             }
@@ -868,20 +868,20 @@ namespace Vms.Client
                     switch (bookmark.Severity)
                     {
                         case "info":
-                            severityNative = BookmarkSeverity.info;
+                            severityNative = BookmarkSeverity.Info;
                             break;
                         case "low":
-                            severityNative = BookmarkSeverity.low;
+                            severityNative = BookmarkSeverity.Low;
                             break;
                         case "normal":
-                            severityNative = BookmarkSeverity.normal;
+                            severityNative = BookmarkSeverity.Normal;
                             break;
                         case "high":
-                            severityNative = BookmarkSeverity.high;
+                            severityNative = BookmarkSeverity.High;
                             break;
                         // Unknown or null severity strings read back as critical.
                         default:
-                            severityNative = BookmarkSeverity.critical;
+                            severityNative = BookmarkSeverity.Critical;
                             break;
                     }
                     // Bookmarks of other channels in the reply are dropped.

@@ -13,13 +13,13 @@ namespace Vms.Client
             switch (@enum)
             {
                 case HttpApiNetWrapper.ServerMonitor.DisconnectReason.kConnectionFailed:
-                    return Vms.Common.DisconnectReason.kConnectionFailed;
+                    return Vms.Common.DisconnectReason.ConnectError;
                 case HttpApiNetWrapper.ServerMonitor.DisconnectReason.kInvalidCredentials:
-                    return Vms.Common.DisconnectReason.kInvalidCredentials;
+                    return Vms.Common.DisconnectReason.Unauthorized;
                 case HttpApiNetWrapper.ServerMonitor.DisconnectReason.kInvalidSecurity:
-                    return Vms.Common.DisconnectReason.kInvalidSecurity;
+                    return Vms.Common.DisconnectReason.InternalError;
                 case HttpApiNetWrapper.ServerMonitor.DisconnectReason.kUserRequested:
-                    return Vms.Common.DisconnectReason.kUserRequested;
+                    return Vms.Common.DisconnectReason.Cancelled;
                 default:
                     {
                         // Ends up here for any reason the wrapper adds without a matching public

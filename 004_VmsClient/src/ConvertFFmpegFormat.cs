@@ -14,22 +14,18 @@ namespace Vms.Client
         {
             switch (@enum)
             {
-                case DecodedFormatType.kFormatI420:
-                    return Vms.Common.Format.kFormatI420;
-                case DecodedFormatType.kFormatYV12:
-                    return Vms.Common.Format.kFormatYV12;
-                case DecodedFormatType.kFormatBGRA:
-                    return Vms.Common.Format.kFormatBGRA;
-                case DecodedFormatType.kFormatBGR:
-                    return Vms.Common.Format.kFormatBGR;
-                case DecodedFormatType.kFormatRGBA:
-                    return Vms.Common.Format.kFormatRGBA;
-                case DecodedFormatType.kFormatRGB:
-                    return Vms.Common.Format.kFormatRGB;
-                case DecodedFormatType.kFormatI411:
-                    return Vms.Common.Format.kFormatI411;
-                case DecodedFormatType.kFormatNV12:
-                    return Vms.Common.Format.kFormatNV12;
+                case DecodedFormatType.Yuv420:
+                    return Vms.Common.Format.Yuv420;
+                case DecodedFormatType.Yv12:
+                    return Vms.Common.Format.Yv12;
+                case DecodedFormatType.Bgra:
+                    return Vms.Common.Format.Bgra;
+                case DecodedFormatType.Bgr24:
+                    return Vms.Common.Format.Bgr24;
+                case DecodedFormatType.Rgba:
+                    return Vms.Common.Format.Rgba;
+                case DecodedFormatType.Rgb24:
+                    return Vms.Common.Format.Rgb24;
                 default:
                     {
                         // Reached when the decoder emits a format with no public counterpart.

@@ -487,13 +487,13 @@ namespace Vms.Client
                     type = SearchCriteriaTypes.Image;
                     break;
                 case SearchCriterionType.StringList:
-                    type = SearchCriteriaTypes.List;
+                    type = SearchCriteriaTypes.StringList;
                     break;
                 case SearchCriterionType.Object:
                     type = SearchCriteriaTypes.Object;
                     break;
                 case SearchCriterionType.UnsignedInteger:
-                    type = SearchCriteriaTypes.UnsignedInteger;
+                    type = SearchCriteriaTypes.Uint;
                     break;
                 default:
                     throw new System.Exception($"Search criterion type's not recognised");

@@ -178,7 +178,7 @@ namespace Vms.Client
         internal void UpdateBoundaries(HttpApiNetWrapper.HttpApiObjects.Streams stream, IList<HttpApiNetWrapper.Boundary> boundaries)
         {
             // Boundaries from the live stream are ignored; only archive ranges are kept.
-            if(stream == HttpApiNetWrapper.HttpApiObjects.Streams.Archive)
+            if(stream == HttpApiNetWrapper.HttpApiObjects.Streams.Primary)
             { 
                 var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 

@@ -346,7 +346,7 @@ namespace Vms.Client
             {
                 if (!_monitors.ContainsKey(serverId))
                 {
-                    monitor = new ServerMonitor(new ServerMonitor.Config {Location = location});
+                    monitor = _httpApiWrapperFactory.CreateServerMonitor(new ServerMonitor.Config {Location = location});
 
                     monitor.OnChannelUpdated +=   OnChannelUpdated;
                     monitor.OnChannelRemoved +=   OnChannelRemoved;
@@ -470,7 +470,7 @@ namespace Vms.Client
             lock (_sync)
             {
                 _resourceDescriptors[descriptor.Id] = descriptor;
-                if (descriptor.Type == HttpApiObjects.ResourceType.ResourceUserButton)
+                if (descriptor.Type == HttpApiNetWrapper.HttpApiObjects.ResourceType.UserButton)
                 {
                     // Replaces any earlier button wrapper, so previous IUserButton instances for
                     // this Id become stale.

@@ -32,6 +32,7 @@ namespace Vms.Client
         /// about 120 times, plus the time each request takes.
         /// </summary>
         private const int DelayMs = 500;
+        private readonly ILog DefaultLog = new NullLog();
 
         internal Export(Channel channel, CallbackDispatcher disp)
         {

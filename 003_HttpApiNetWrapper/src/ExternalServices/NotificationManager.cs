@@ -4,7 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using HttpApiNetWrapper.EmbeddedHelpers;
-using HttpApiNetWrapper.ExternalService;
+using static HttpApiNetWrapper.ExternalServices.ExternalService;
 using HttpApiNetWrapper.Functional;
 using HttpApiNetWrapper.HttpApiObjects;
 using Newtonsoft.Json;

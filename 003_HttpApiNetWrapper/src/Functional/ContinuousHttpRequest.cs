@@ -110,6 +110,20 @@ namespace HttpApiNetWrapper.Functional
         private InternalResponse _internalResponse;
         private Config _config;
 
+        protected ContinuousHttpRequest(Config cf)
+            : base(new NetworkStreamProvider.Config { cf.Location.CreateUri(cf.PathAndQuery), cf.Location.UseHttps, cf.Factory, cf.OverrideLog })
+        {
+            _config = cf;
+            _locationConfig = cf.Location;
+            _once = new Once();
+            _requestPostData = cf.PostData;
+            _headersReceivedEvent = new ManualResetEvent(false);
+            _requestFinishedEvent = new ManualResetEvent(false);
+            _permanentCancel = cf.PermanentCancel ?? new CancellationTokenSource();
+            _method = "GET";
+            _httpReadState = ReadState.Header;
+        }
+
         public void Dispose() {
             this._permanentCancel.Cancel();
             FinishRequest(new byte[0]);

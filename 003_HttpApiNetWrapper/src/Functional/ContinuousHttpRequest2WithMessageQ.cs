@@ -16,7 +16,7 @@ internal abstract class ContinuousHttpRequest2WithMessageQ<TItem> : ContinuousHt
         {
         }
 
-        public TItem WaitMultipartMessage(int timeoutMs)
+        public TItem WaitMultipartMessage(int timeoutMs = Timeout.Infinite)
         {
             for (;;) {
                 lock (_multipartMessageSync) {

@@ -10,6 +10,12 @@ namespace HttpApiNetWrapper.Functional
     {
         private readonly string _boundary;
 
+        public HttpMultipartPushRequestImpl(IGenericLog log, Uri uri)
+            : base(new Config { uri, "https" == uri.Scheme, log })
+        {
+            _boundary = Guid.NewGuid().ToString("N");
+        }
+
         protected override void HandleConnect()
         {
             string requestHeaders = "POST " + _uri.PathAndQuery + " HTTP/1.1\r\n";
