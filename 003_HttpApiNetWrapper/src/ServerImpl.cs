@@ -88,9 +88,12 @@ namespace HttpApiNetWrapper
 		{
 			// This uses the HttpClient property, which builds a new client on each access, not the
 			// HttpClientManager client used by the user-management calls. The task completes once
-			// the response headers arrive, and the status code is not inspected.
+			// the response headers arrive, and the status code is not inspected; the response is
+			// disposed so that its connection is free for the next request.
 			using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Get, $"/userButton/{buttonId}/activate"))
-				await HttpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead);
+			using (await HttpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead))
+			{
+			}
 		}
 		#endregion
 		#region 用户管理

@@ -745,6 +745,7 @@ namespace Vms.Client
             // port.
             Location = channelDescriptor.Location;
             _channelDescriptor = channelDescriptor;
+            _title = channelDescriptor.Title;
             _ptzCapabilites = channelDescriptor.PtzCapabilites;
             _ptzPresets.Clear();
             foreach (var preset in _channelDescriptor.PtzPresets)

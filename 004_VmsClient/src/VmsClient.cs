@@ -539,15 +539,15 @@ namespace Vms.Client
                             {
                                 // The port parsed from the server's address is overridden by the
                                 // client's configured port.
-                                var newConfig = HttpApiLocation.Parse(channel.Value.Ip, IsHttps);
+                                var newConfig = HttpApiLocation.Parse(channel.Value.Ip, _isHttps);
                                 newConfig.User = user;
                                 newConfig.Password = password;
                                 ushort port = (ushort) _port;
-                                if (IsHttps && newConfig.HttpsPort != port)
+                                if (_isHttps && newConfig.HttpsPort != port)
                                 {
                                     newConfig.HttpsPort = port;
                                 }
-                                else if (!IsHttps && newConfig.Port != port)
+                                else if (!_isHttps && newConfig.Port != port)
                                 {
                                     newConfig.Port = port;
                                 }

@@ -49,7 +49,6 @@ namespace VmsServer
         public StandInServer(IPAddress address, int port, string adminPassword, int serverId = MainServerId, IPAddress secondServer = null)
         {
             Address = address;
-            Port = port;
             ServerId = serverId;
             _ha1ByUser[AdminUser] = Md5Hex($"{AdminUser}:{Realm}:{adminPassword}");
             _servers.Add(Server(serverId, address));
@@ -67,6 +66,7 @@ namespace VmsServer
             }
             _listener = new TcpListener(address, port);
             _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             new Thread(Accept) { IsBackground = true, Name = "stand-in accept" }.Start();
         }
 

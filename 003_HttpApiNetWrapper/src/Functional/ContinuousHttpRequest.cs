@@ -337,9 +337,7 @@ namespace HttpApiNetWrapper.Functional
             try {
                 if (o.Buffer.Size - o.Offset == 0 || o.Buffer.Size == 0) {
                     this.DefaultLog.Error(LF2.Func_<ContinuousHttpRequest>(this, "Zero read"));
-                    if (o.Buffer.Size > 0) {
-                        FinishRequest(o.Buffer);
-                    }
+                    FinishRequest(o.Buffer);
                 } else {
                     var control = ProcessReceiveBuffer(o);
                     if (control.Offset >= o.ActualBufferSize && control.NeedMoreData) {

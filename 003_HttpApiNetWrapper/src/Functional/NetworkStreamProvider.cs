@@ -299,7 +299,7 @@ namespace HttpApiNetWrapper.Functional
 			       };
 
 			// The proxy is turned off so requests go straight to the server.
-			var hc = new HttpClient(new HttpClientHandler
+			var hc = new HttpClient(new WebRequestHandler
 				             {
 					             Proxy = null, UseProxy = false,
 					             Credentials = credCache
