@@ -86,6 +86,7 @@ namespace Vms.Client
             // to hold at least 1024 bytes.
             if (DataSize + dstoffset > dst.Length) 
                 throw new VmsClientCriticalException("DataSize + dstoffset > dst.Length");
+            System.Runtime.InteropServices.Marshal.Copy(Data.Pointer, dst, dstoffset, (int)DataSize);
             return DataSize;
         }
     }//ClassEnd
