@@ -384,7 +384,7 @@ namespace HttpApiNetMedia
                                                           };
                                     convertedSamples.Add(convertedSample);
 
-                                    if (!decoder.Decode(rsi.Bytes, (uint)o2.Format, o2.ScaleFactor, o2.X, o2.Y, ref convertedSample.Sample, ref convertedSample.Width, ref convertedSample.Height))
+                                    if (!decoder.Decode(new BufferPointer(rsi.Bytes.Pointer, rsi.H2.DataSize), (uint)o2.Format, o2.ScaleFactor, o2.X, o2.Y, ref convertedSample.Sample, ref convertedSample.Width, ref convertedSample.Height))
                                     {
                                         // A failed decode ends this group and makes the next video
                                         // sample set up the decoder again.
@@ -492,8 +492,11 @@ namespace HttpApiNetMedia
                 return;
 
             var client = Helpers.CreateHttpClientForServer(_locationConfig);
+            // The response is disposed so that its connection is free for the next request.
             using (var message = new HttpRequestMessage(HttpMethod.Get, "/v2/removeSession?sessionId=" + _apiSessionId))
-                await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead);
+            using (await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead))
+            {
+            }
         }
 
         private async Task ProcessVcaSample(RawVideoSample rsi)

@@ -710,13 +710,15 @@ namespace Vms.Client
             BoundaryMap archiveBoundaries = new Dictionary<Archive, Boundary>();
             foreach (var archive in GetWrapperChannel().Archives[stream])
             {
-                // Blocks the calling thread until each boundary arrives; a null result is stored
-                // as is, unlike GetArchiveBoundariesAsync.
-                archiveBoundaries[archive] =
+                // Blocks the calling thread until each boundary arrives; like
+                // GetArchiveBoundariesAsync, a null result is left out.
+                var boundary =
                     Task.Run(async () =>
                     {
                         return await archive.GetBoundariesAsync();
                     }).Result;
+                if (boundary != null)
+                    archiveBoundaries[archive] = boundary;
             }
             _archiveBoundaries[stream] = archiveBoundaries;
             foreach (var sub in _subsribers)

@@ -63,7 +63,7 @@ namespace VmsServer
         /// Header1 (type, total size), Header2 (Header1, time, flags, width, height, codec, data
         /// size), then the data; little-endian.
         /// </summary>
-        private static byte[] Sample(byte[] data, Size size, long time)
+        private static byte[] Sample(byte[] data, Size size, long time, int flags = KeyFrame)
         {
             using (var output = new MemoryStream())
             using (var writer = new BinaryWriter(output))
@@ -74,7 +74,7 @@ namespace VmsServer
                 writer.Write(VideoSample);
                 writer.Write(total);
                 writer.Write(time);
-                writer.Write(KeyFrame);
+                writer.Write(flags);
                 writer.Write((uint)size.Width);
                 writer.Write((uint)size.Height);
                 writer.Write(JpegCodec);
@@ -84,9 +84,5 @@ namespace VmsServer
             }
         }
 
-        private partial bool RouteMore(Request request, string[] parts, int id, TcpClient client, NetworkStream stream)
-        {
-            return WriteJson(stream, new Newtonsoft.Json.Linq.JObject(), 404);
-        }
     }
 }

@@ -285,7 +285,9 @@ namespace HttpApiNetWrapper.Functional
                             }
                         }
                     }
-                    if (items.Count >= 1 || cancel.IsCancellationRequested) {
+                    // A message cut by the end of a read is read to its end first, so that no part
+                    // of the response is left behind when the caller ends the request.
+                    if ((items.Count >= 1 && _reusableBufferPos == 0) || cancel.IsCancellationRequested) {
                         break;
                     }
                 }

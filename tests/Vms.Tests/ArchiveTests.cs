@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Vms.Client;
+using Vms.Common;
+using VmsServer;
+using Xunit;
+
+namespace Vms.Tests
+{
+    public class ArchiveTests
+    {
+        static DateTime Utc(long ms) => DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime;
+
+        static Frame[] Take(BlockingCollection<Frame> frames, int count)
+            => Enumerable.Range(0, count).Select(_ => ClientFixture.Next(frames)).ToArray();
+
+        static void SkipUntil(BlockingCollection<Frame> frames, Func<Frame, bool> match)
+        {
+            while (!match(ClientFixture.Next(frames))) { }
+        }
+
+        static void Drain(BlockingCollection<Frame> frames)
+        {
+            while (frames.TryTake(out _, 300)) { }
+        }
+
+        [Fact]
+        public void BoundariesAreTheRecordedSpan()
+        {
+            using (var f = new VideoFixture())
+            {
+                var ranges = f.Ui.RunAsync(() => f.Client.Channels[1].GetArchiveBoundariesAsync(ArchiveStreamType.Main));
+                var range = Assert.Single(ranges);
+                Assert.Equal(Utc(f.Server.ArchiveFrom), range.From);
+                Assert.Equal(Utc(f.Server.ArchiveTo), range.To);
+            }
+        }
+
+        [Fact]
+        public void ArchivePlaysForwardFasterAndBackward()
+        {
+            using (var f = new VideoFixture())
+            {
+                var frames = new BlockingCollection<Frame>();
+                var states = new BlockingCollection<VideoSourceStateUpdatedEventArgs>();
+                var source = f.Source(1, frames, states);
+                var start = Utc(f.Server.ArchiveFrom + 60000);
+
+                f.Ui.Run(() => source.StartArchive(start));
+                var forward = Take(frames, 12);
+                Assert.True(forward[0].Time > start && forward[0].Time < start.AddSeconds(1));
+                Assert.True(forward.Zip(forward.Skip(1), (a, b) => b.Time > a.Time).All(x => x));
+                Frame.AssertNear(StandInServer.ChannelColor(1), forward[0].At(5, 5));
+                var state = f.NextWhere(states, e => e.Type == SourceType.Record && e.Boundaries.Any());
+                Assert.Equal(Utc(f.Server.ArchiveTo), state.Boundaries.Single().To);
+
+                f.Ui.Run(() => source.StartArchive(start, 4));
+                SkipUntil(frames, x => x.Time <= start.AddMilliseconds(StandInServer.ArchiveFrameMs));
+                var began = DateTime.UtcNow;
+                var fast = Take(frames, 40);
+                var rate = (fast.Last().Time - fast.First().Time).TotalMilliseconds / (DateTime.UtcNow - began).TotalMilliseconds;
+                Assert.True(rate > 2, $"archive ms per real ms: {rate}");
+
+                f.Ui.Run(() => source.StartArchive(start, -1));
+                SkipUntil(frames, x => x.Time < start);
+                var backward = Take(frames, 12);
+                Assert.True(backward.Zip(backward.Skip(1), (a, b) => b.Time < a.Time).All(x => x));
+            }
+        }
+
+        [Fact]
+        public void PauseStepsAndResume()
+        {
+            using (var f = new VideoFixture())
+            {
+                var frames = new BlockingCollection<Frame>();
+                var source = f.Source(1, frames);
+                f.Ui.Run(() => source.StartArchive(Utc(f.Server.ArchiveFrom + 60000)));
+                Take(frames, 3);
+
+                f.Ui.Run(() => source.Pause());
+                Drain(frames);
+                Assert.False(frames.TryTake(out _, 500));
+
+                f.Ui.Run(() => source.NextFrame());
+                var next = ClientFixture.Next(frames);
+                Assert.False(frames.TryTake(out _, 500));
+                f.Ui.Run(() => source.NextFrame());
+                var after = ClientFixture.Next(frames);
+                Assert.Equal(StandInServer.ArchiveFrameMs, (after.Time - next.Time).TotalMilliseconds);
+
+                f.Ui.Run(() => source.PreviousFrame());
+                var previous = ClientFixture.Next(frames);
+                Assert.Equal(next.Time, previous.Time);
+
+                f.Ui.Run(() => source.Resume());
+                Take(frames, 5);
+                f.Ui.Run(() => source.Stop());
+                Drain(frames);
+                Assert.False(frames.TryTake(out _, 500));
+            }
+        }
+
+        [Fact]
+        public void TimeBeforeTheSpanStartsAtItsFirstFrame()
+        {
+            using (var f = new VideoFixture())
+            {
+                var frames = new BlockingCollection<Frame>();
+                var source = f.Source(2, frames);
+                f.Ui.Run(() => source.StartArchive(Utc(f.Server.ArchiveFrom - 3600000)));
+                Assert.Equal(Utc(f.Server.ArchiveFrom), ClientFixture.Next(frames).Time);
+            }
+        }
+    }
+}
