@@ -51,6 +51,7 @@ namespace VmsServer
             Address = address;
             ServerId = serverId;
             _ha1ByUser[AdminUser] = Md5Hex($"{AdminUser}:{Realm}:{adminPassword}");
+            AddAdmin();
             _servers.Add(Server(serverId, address));
             if (serverId == MainServerId)
             {
