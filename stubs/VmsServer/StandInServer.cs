@@ -236,7 +236,7 @@ namespace VmsServer
             }
             try
             {
-                Write(stream, 200, "OK", Chunk(first), "application/json", "Transfer-Encoding: chunked\r\n");
+                Write(stream, 200, "OK", Chunk(first), "application/json", "Transfer-Encoding: chunked\r\n", streamed: true);
                 while (!_stopped && !queue.IsCompleted)
                 {
                     if (queue.TryTake(out var update, 500))
@@ -288,14 +288,14 @@ namespace VmsServer
         }
 
         /// <summary>
-        /// The whole header and the start of the body go out in one write.
+        /// The whole header and the start of the body go out in one write; a streamed body has no
+        /// length.
         /// </summary>
-        private static void Write(NetworkStream stream, int status, string reason, string body, string contentType, string headers = "")
+        private static void Write(NetworkStream stream, int status, string reason, string body, string contentType, string headers = "", bool streamed = false)
         {
             var bodyBytes = Encoding.UTF8.GetBytes(body);
-            var chunked = headers.Contains("chunked");
             var head = $"HTTP/1.1 {status} {reason}\r\n" + (contentType == null ? "" : $"Content-Type: {contentType}\r\n") + headers
-                       + (chunked ? "" : $"Content-Length: {bodyBytes.Length}\r\n") + "\r\n";
+                       + (streamed ? "" : $"Content-Length: {bodyBytes.Length}\r\n") + "\r\n";
             WriteRaw(stream, Encoding.ASCII.GetBytes(head).Concat(bodyBytes).ToArray());
         }
 
@@ -315,6 +315,10 @@ namespace VmsServer
             public Dictionary<string, string> Query = new Dictionary<string, string>();
             public List<string> Headers = new List<string>();
             public byte[] Body = new byte[0];
+            /// <summary>
+            /// The connection, for a push request's body that is read as it comes.
+            /// </summary>
+            public System.IO.Stream Input;
 
             public string Header(string name) => Headers.Where(h => h.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))
                 .Select(h => h.Substring(name.Length + 1).Trim()).FirstOrDefault();
@@ -344,15 +348,7 @@ namespace VmsServer
                     foreach (var pair in target[1].Split('&').Select(p => p.Split(new[] { '=' }, 2)))
                         request.Query[pair[0]] = pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : "";
                 if (request.IsPush)
-                {
-                    var boundary = Regex.Match(request.Header("Content-Type"), "boundary=([^;\\s]+)").Groups[1].Value;
-                    var end = Encoding.ASCII.GetBytes("--" + boundary + "--");
-                    var body = new List<byte>();
-                    int b;
-                    while (!EndsWith(body, end) && (b = input.ReadByte()) >= 0)
-                        body.Add((byte)b);
-                    request.Body = body.ToArray();
-                }
+                    request.Input = input;
                 else if (int.TryParse(request.Header("Content-Length"), out var length))
                 {
                     request.Body = new byte[length];
@@ -367,7 +363,7 @@ namespace VmsServer
                 return request;
             }
 
-            private static bool EndsWith(List<byte> data, byte[] end)
+            internal static bool EndsWith(List<byte> data, byte[] end)
                 => data.Count >= end.Length && !end.Where((b, i) => data[data.Count - end.Length + i] != b).Any();
         }
     }

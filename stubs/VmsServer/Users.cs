@@ -54,6 +54,8 @@ namespace VmsServer
                         return WriteJson(stream, parts[2] == "add" ? AddGroup(JObject.Parse(request.BodyText)) : Group(request, objectId, verb));
                 }
             }
+            if (parts[1] == "externalServices")
+                return ExternalServices(request, parts, client, stream);
             return WriteJson(stream, new JObject(), 404);
         }
 

@@ -134,5 +134,31 @@ namespace Vms.Tests
                 Assert.Equal(new[] { 501, 501, 501 }, f.Server.ButtonActivations);
             }
         }
+
+        [Fact]
+        public void FactoryMonitorReportsServersChannelsAndItsDisconnect()
+        {
+            using (var server = new StandInServer(System.Net.IPAddress.Loopback, 0, ClientFixture.Password))
+            using (var factory = new HttpApiNetWrapper.Factory())
+            {
+                var location = new HttpApiNetWrapper.HttpApiLocation { Host = "127.0.0.1", Port = (ushort)server.Port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
+                var monitor = factory.CreateServerMonitor(new HttpApiNetWrapper.ServerMonitor.Config { Location = location });
+                var updated = new System.Collections.Concurrent.BlockingCollection<int>();
+                var disconnected = new System.Collections.Concurrent.BlockingCollection<HttpApiNetWrapper.ServerMonitor.DisconnectedEventArgs>();
+                monitor.OnResourcesUpdated += (s, e) => { updated.Add(0); return System.Threading.Tasks.Task.FromResult(0); };
+                monitor.OnDisconnected += (s, e) => { disconnected.Add(e); return System.Threading.Tasks.Task.FromResult(0); };
+                monitor.BeginConnect();
+
+                ClientFixture.Next(updated);
+                Assert.Equal(new[] { 1, 2 }, monitor.GetChannels().Keys.OrderBy(k => k));
+                Assert.Equal("127.0.0.1", monitor.GetServers()[StandInServer.MainServerId].Ip);
+                Assert.Equal(501, monitor.GetResources().Single().Key);
+                Assert.Equal("Server 101", monitor.FindServerById(StandInServer.MainServerId).Name);
+                Assert.Equal("Camera 1", monitor.FindChannelByDescriptor(monitor.GetChannels()[1]).Title);
+
+                monitor.Disconnect();
+                Assert.Equal(HttpApiNetWrapper.ServerMonitor.DisconnectReason.kUserRequested, ClientFixture.Next(disconnected).Reason);
+            }
+        }
     }
 }

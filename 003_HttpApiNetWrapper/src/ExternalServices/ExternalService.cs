@@ -178,6 +178,8 @@ namespace HttpApiNetWrapper.ExternalServices
             var ctx = new ThreadContext();
             ThreadPool.QueueUserWorkItem(ThreadProc, ctx);               // Connect thread
 
+            try
+            {
             await Task.Run(async () =>
             {
                 // Index 0 means connected, 1 an error in the session setup, 2 termination. Only a
@@ -200,10 +202,12 @@ namespace HttpApiNetWrapper.ExternalServices
                     throw new Exception($"{nameof(ExternalService)} connection attempt terminated");
                 }
             });
-
-            // On any of the three throws above this line is skipped, so _connecting stays true and
-            // later Connect calls return without doing anything.
-            lock (_sync) { _connecting = false; }
+            }
+            finally
+            {
+                // Also after any of the three throws above, so a later Connect can try again.
+                lock (_sync) { _connecting = false; }
+            }
         }
 
         public async Task SetTitleAsync(string title)

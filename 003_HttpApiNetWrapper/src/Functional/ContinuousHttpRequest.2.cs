@@ -275,10 +275,10 @@ namespace HttpApiNetWrapper.Functional
                 }
 
                 //remove processed
-                Array.Copy(buffer.Data, posOfFullMessageEnd + _multipartBoundary2.Length, buffer.Data, 0, buffer.Size - (posOfFullMessageEnd + _multipartBoundary2.Length));
-                // Both the message and the boundary that follows it are removed here. After this
-                // the next body starts at index 0, but it no longer has a leading boundary.
-                buffer.Size -= posOfFullMessageEnd + _multipartBoundary2.Length;
+                Array.Copy(buffer.Data, posOfFullMessageEnd, buffer.Data, 0, buffer.Size - posOfFullMessageEnd);
+                // Only the message is removed here; the boundary that follows it is kept at index
+                // 0, where the next pass expects it.
+                buffer.Size -= posOfFullMessageEnd;
                 d++;
             }
         }
