@@ -4,6 +4,7 @@
  * its own decoder. See README.md. */
 #include <libavcodec/avcodec.h>
 #include <libavutil/imgutils.h>
+#include <libavutil/log.h>
 #include <libswscale/swscale.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -59,6 +60,7 @@ void Initialize_(void *handle, unsigned int type)
 {
     Decoder *d = handle;
     const AVCodec *codec = type < sizeof codecs / sizeof *codecs ? avcodec_find_decoder(codecs[type]) : NULL;
+    av_log_set_level(AV_LOG_ERROR);
     release(d);
     if (!codec)
         return;
