@@ -20,11 +20,6 @@ namespace Vms.Tests
             while (!match(ClientFixture.Next(frames))) { }
         }
 
-        static void Drain(BlockingCollection<Frame> frames)
-        {
-            while (frames.TryTake(out _, 300)) { }
-        }
-
         [Fact]
         public void BoundariesAreTheRecordedSpan()
         {
@@ -80,7 +75,7 @@ namespace Vms.Tests
                 Take(frames, 3);
 
                 f.Ui.Run(() => source.Pause());
-                Drain(frames);
+                VideoFixture.Drain(frames);
                 Assert.False(frames.TryTake(out _, 500));
 
                 f.Ui.Run(() => source.NextFrame());
@@ -97,7 +92,7 @@ namespace Vms.Tests
                 f.Ui.Run(() => source.Resume());
                 Take(frames, 5);
                 f.Ui.Run(() => source.Stop());
-                Drain(frames);
+                VideoFixture.Drain(frames);
                 Assert.False(frames.TryTake(out _, 500));
             }
         }

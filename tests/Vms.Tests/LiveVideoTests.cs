@@ -42,6 +42,14 @@ namespace Vms.Tests
         }
 
         /// <summary>
+        /// Takes frames until none comes for a while.
+        /// </summary>
+        public static void Drain(BlockingCollection<Frame> frames)
+        {
+            while (frames.TryTake(out _, 300)) { }
+        }
+
+        /// <summary>
         /// A video source of the channel whose frames are copied into the returned collection.
         /// </summary>
         public IVideoSourceWithEvents Source(int channelId, BlockingCollection<Frame> frames, BlockingCollection<VideoSourceStateUpdatedEventArgs> states = null)
@@ -86,7 +94,7 @@ namespace Vms.Tests
                 Assert.Equal(SourceType.Live, f.NextWhere(states, e => e.Type == SourceType.Live).Type);
 
                 f.Ui.Run(() => source.Stop());
-                while (frames.TryTake(out _, 200)) { }
+                VideoFixture.Drain(frames);
                 Assert.False(frames.TryTake(out _, 500));
             }
         }

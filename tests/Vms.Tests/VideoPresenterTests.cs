@@ -143,31 +143,26 @@ namespace Vms.Tests
             {
                 var changes = new List<(int pan, int tilt)>();
                 var p = window.Presenter;
-                window.Run(() =>
+                window.Run(() => p.PanTiltChanged += (s, e) => changes.Add((Math.Sign(e.Pan), Math.Sign(e.Tilt))));
+                Action drag = () =>
                 {
-                    p.PanTiltChanged += (s, e) => changes.Add((Math.Sign(e.Pan), Math.Sign(e.Tilt)));
-                    p.Down(200, 150);
-                    p.Move(360, 150);
-                });
-                Thread.Sleep(250);
-                window.Run(() => p.Move(200, 20));
-                Thread.Sleep(250);
-                window.Run(() => p.Move(40, 280));
-                window.Run(() => p.Up(40, 280));
+                    window.Run(() =>
+                    {
+                        p.Down(200, 150);
+                        p.Move(360, 150);
+                    });
+                    Thread.Sleep(250);
+                    window.Run(() => p.Move(200, 20));
+                    Thread.Sleep(250);
+                    window.Run(() => p.Move(40, 280));
+                    window.Run(() => p.Move(360, 150));
+                    window.Run(() => p.Up(40, 280));
+                };
+                drag();
                 Assert.Empty(changes);
 
-                window.Run(() =>
-                {
-                    p.PanTiltEnabled = true;
-                    p.Down(200, 150);
-                    p.Move(360, 150);
-                });
-                Thread.Sleep(250);
-                window.Run(() => p.Move(200, 20));
-                Thread.Sleep(250);
-                window.Run(() => p.Move(40, 280));
-                window.Run(() => p.Move(360, 150));
-                window.Run(() => p.Up(40, 280));
+                window.Run(() => p.PanTiltEnabled = true);
+                drag();
                 Assert.Equal(new[] { (0, 0), (1, 0), (0, 1), (-1, -1), (0, 0) }, changes);
 
                 changes.Clear();
