@@ -30,12 +30,13 @@ namespace HttpApiNetWrapper
         public ChannelStatus Status { get; set; }
 
         /// <summary>
-        /// Set by the monitor that received the channel.
+        /// Set by the monitor that received the channel: its servers by id.
         /// </summary>
         [JsonIgnore]
-        internal ServerImpl ServerImpl { get; set; }
-        [JsonIgnore]
         internal Func<int, ServerImpl> FindServer { get; set; }
+
+        [JsonIgnore]
+        internal ServerImpl ServerImpl => FindServer?.Invoke(Server);
 
         [JsonIgnore]
         public IServer ServerObject => ServerImpl;
@@ -55,8 +56,9 @@ namespace HttpApiNetWrapper
                 foreach (Streams stream in Enum.GetValues(typeof(Streams)))
                 {
                     archives[stream] = ArchiveServerStreams
-                        .Where(a => (a.Streams & (int)stream) != 0 && FindServer?.Invoke(a.Id) != null)
-                        .Select(a => new Archive(FindServer(a.Id), this)).ToList();
+                        .Where(a => (a.Streams & (int)stream) != 0)
+                        .Select(a => FindServer?.Invoke(a.Id)).Where(server => server != null)
+                        .Select(server => new Archive(server, this)).ToList();
                 }
                 return archives;
             }

@@ -104,7 +104,9 @@ namespace HttpApiNetWrapper
             OnResourcesUpdated = null;
         }
 
-        public IServerEx FindServerById(int id)
+        public IServerEx FindServerById(int id) => FindServer(id);
+
+        private ServerImpl FindServer(int id)
         {
             lock (_sync)
                 return _servers.TryGetValue(id, out var server) ? server : null;
@@ -225,7 +227,10 @@ namespace HttpApiNetWrapper
                         _servers[server.Id] = server;
                     }
                     foreach (var channel in changed.Channels ?? new List<ChannelImpl>())
+                    {
+                        channel.FindServer = FindServer;
                         _channels[channel.Id] = channel;
+                    }
                     foreach (var resource in changed.Resources ?? new List<Resource>())
                     {
                         _resources[resource.Id] = resource;
@@ -244,11 +249,6 @@ namespace HttpApiNetWrapper
                 {
                     removedResources.Add(_resources[id].GetDescriptor());
                     _resources.Remove(id);
-                }
-                foreach (var channel in _channels.Values)
-                {
-                    channel.FindServer = id => _servers.TryGetValue(id, out var s) ? s : null;
-                    channel.ServerImpl = channel.FindServer(channel.Server) ?? channel.ServerImpl;
                 }
                 updatedChannels.AddRange(new[] { notification.Added, notification.Updated }.Where(c => c?.Channels != null)
                     .SelectMany(c => c.Channels).Select(c => c.GetDescriptor()));

@@ -38,7 +38,6 @@ namespace VmsServer
             /// </summary>
             public readonly Dictionary<int, List<string>> Results = new Dictionary<int, List<string>>();
             public readonly Dictionary<int, string> Finished = new Dictionary<int, string>();
-            public bool Connected;
             internal bool ConnectRefused;
             internal string PushToken, NotificationToken;
             internal BlockingCollection<string> Notifications = new BlockingCollection<string>();
@@ -186,9 +185,7 @@ namespace VmsServer
             {
                 case "retrieveExternalServiceSearchRequests" when query["token"] == service.NotificationToken:
                     var queue = service.Notifications = new BlockingCollection<string>();
-                    service.Connected = true;
                     StreamNotifications(client, stream, queue);
-                    service.Connected = false;
                     return false;
                 case "pushExternalServiceEvents" when query["token"] == service.PushToken:
                     ReadPush(request, part => AddResult(service.Events, part), last => { });

@@ -83,6 +83,5 @@ namespace VmsServer
                 return output.ToArray();
             }
         }
-
     }
 }

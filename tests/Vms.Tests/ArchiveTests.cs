@@ -91,9 +91,7 @@ namespace Vms.Tests
 
                 f.Ui.Run(() => source.Resume());
                 Take(frames, 5);
-                f.Ui.Run(() => source.Stop());
-                VideoFixture.Drain(frames);
-                Assert.False(frames.TryTake(out _, 500));
+                VideoFixture.AssertStops(f, source, frames);
             }
         }
 

@@ -50,6 +50,16 @@ namespace Vms.Tests
         }
 
         /// <summary>
+        /// Stop ends the frames: after those on their way, none comes.
+        /// </summary>
+        public static void AssertStops(ClientFixture f, IVideoSource source, BlockingCollection<Frame> frames)
+        {
+            f.Ui.Run(() => source.Stop());
+            Drain(frames);
+            Assert.False(frames.TryTake(out _, 500));
+        }
+
+        /// <summary>
         /// A video source of the channel whose frames are copied into the returned collection.
         /// </summary>
         public IVideoSourceWithEvents Source(int channelId, BlockingCollection<Frame> frames, BlockingCollection<VideoSourceStateUpdatedEventArgs> states = null)
@@ -93,9 +103,7 @@ namespace Vms.Tests
                 Assert.True(Math.Abs((DateTime.UtcNow - first.Time).TotalSeconds) < 30);
                 Assert.Equal(SourceType.Live, f.NextWhere(states, e => e.Type == SourceType.Live).Type);
 
-                f.Ui.Run(() => source.Stop());
-                VideoFixture.Drain(frames);
-                Assert.False(frames.TryTake(out _, 500));
+                VideoFixture.AssertStops(f, source, frames);
             }
         }
 
