@@ -246,6 +246,7 @@ namespace HttpApiNetMedia
                                             await OnStreamErrorOccured(new StreamErrorOccuredEventArgs(error));
                                             break;
                                         }
+                                        _permanentCancel.Token.WaitHandle.WaitOne(ReconnectDelayMs);
                                         continue;
                                     }
                                 }
@@ -295,6 +296,7 @@ namespace HttpApiNetMedia
                 var started = false;
                 var pauseAwaited = false;
                 long lastPlayingTime = long.MaxValue;
+                long lastTime = 0;
 
                 // Index 1 means samples are queued; cancellation and timeouts fall through to the
                 // loop test.
@@ -396,8 +398,6 @@ namespace HttpApiNetMedia
                                 }
                             }
                         }
-
-                        long lastTime = 0;
 
                         bool isPlayingForward = _speed > 0;
                         // Forward speed plays the decoded group front to back; negative speed

@@ -201,6 +201,8 @@ namespace Vms.Client
             response.Value = user;
 
             response.Error = ConvertUserManagementError(result.Error, result.ErrorText);
+            if (response.Error.Type == UserManagementErrorType.None)
+                KeepSavedValues(user);
 
             return response;
         }
@@ -218,8 +220,23 @@ namespace Vms.Client
             response.Value = user;
 
             response.Error = ConvertUserManagementError(result.Error, result.ErrorText);
+            if (response.Error.Type == UserManagementErrorType.None)
+                KeepSavedValues(user);
 
             return response;
+        }
+
+        /// <summary>
+        /// After a successful add or update, the saved values become the ones Changed compares
+        /// with.
+        /// </summary>
+        private static void KeepSavedValues(User user)
+        {
+            user._title = user.Title;
+            user._fullName = user.FullName;
+            user._eMail = user.EMail;
+            user._password = user.Password;
+            user._enabled = user.Enabled;
         }
 
         /// <summary>
@@ -299,6 +316,8 @@ namespace Vms.Client
             response.Value = userGroup;
 
             response.Error = ConvertUserManagementError(result.Error, result.ErrorText);
+            if (response.Error.Type == UserManagementErrorType.None)
+                userGroup._title = userGroup.Title;
 
             return response;
         }
@@ -316,6 +335,8 @@ namespace Vms.Client
             response.Value = userGroup;
 
             response.Error = ConvertUserManagementError(result.Error, result.ErrorText);
+            if (response.Error.Type == UserManagementErrorType.None)
+                userGroup._title = userGroup.Title;
 
             return response;
         }

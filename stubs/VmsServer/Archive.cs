@@ -29,6 +29,11 @@ namespace VmsServer
         /// </summary>
         private readonly Dictionary<string, int> _archiveSessions = new Dictionary<string, int>();
 
+        /// <summary>
+        /// How many stream requests (startStream, continueStream, ...) came.
+        /// </summary>
+        public int ArchiveRequests { get; private set; }
+
         private partial bool RouteMore(Request request, string[] parts, int id, TcpClient client, NetworkStream stream)
         {
             if (parts.Length == 3 && parts[0] == "archive" && parts[2] == "boundaries" && _channels.ContainsKey(id))
@@ -64,14 +69,14 @@ namespace VmsServer
             int first;
             lock (_archiveSessions)
             {
+                ArchiveRequests++;
                 if (sessionId == null || !_archiveSessions.TryGetValue(sessionId, out var last))
                     return WriteJson(stream, new JObject(), 404);
                 switch (verb)
                 {
                     case "startStream":
                         var time = long.Parse(request.Query["time"]);
-                        first = time > ArchiveTo ? -1 : (int)(Math.Max(0, time - ArchiveFrom) / ArchiveFrameMs);
-                        first -= first % KeyFrameInterval;
+                        first = time > ArchiveTo ? -1 : (int)(Math.Max(0, time - ArchiveFrom) / ArchiveFrameMs) / KeyFrameInterval * KeyFrameInterval;
                         break;
                     case "continueStream":
                         first = last + KeyFrameInterval;

@@ -16,11 +16,6 @@ namespace VmsServer
     public partial class StandInServer
     {
         /// <summary>
-        /// The server error that makes a client try to connect again.
-        /// </summary>
-        public const string ServiceNotReady = "0x81360058";
-
-        /// <summary>
         /// A registered external service and what it told the server.
         /// </summary>
         public class ExternalServiceRecord
@@ -38,7 +33,6 @@ namespace VmsServer
             /// </summary>
             public readonly Dictionary<int, List<string>> Results = new Dictionary<int, List<string>>();
             public readonly Dictionary<int, string> Finished = new Dictionary<int, string>();
-            internal bool ConnectRefused;
             internal string PushToken, NotificationToken;
             internal BlockingCollection<string> Notifications = new BlockingCollection<string>();
         }
@@ -148,10 +142,6 @@ namespace VmsServer
             {
                 switch (verb)
                 {
-                    case "connectExternalService" when !service.ConnectRefused:
-                        service.ConnectRefused = true;
-                        Write(stream, 500, "Internal Server Error", "", null, $"X-VMS-Error: {ServiceNotReady}\r\n");
-                        return true;
                     case "connectExternalService":
                         service.PushToken = Guid.NewGuid().ToString("N");
                         service.NotificationToken = Guid.NewGuid().ToString("N");

@@ -43,7 +43,11 @@ namespace Vms.Tests
                 var start = Utc(f.Server.ArchiveFrom + 60000);
 
                 f.Ui.Run(() => source.StartArchive(start));
-                var forward = Take(frames, 12);
+                var forward = Take(frames, 1);
+                var shown = DateTime.UtcNow;
+                forward = forward.Concat(Take(frames, 25)).ToArray();
+                var pace = (forward.Last().Time - forward[0].Time).TotalMilliseconds / (DateTime.UtcNow - shown).TotalMilliseconds;
+                Assert.True(pace < 1.12, $"archive ms per real ms at speed 1: {pace}");
                 Assert.True(forward[0].Time > start && forward[0].Time < start.AddSeconds(1));
                 Assert.True(forward.Zip(forward.Skip(1), (a, b) => b.Time > a.Time).All(x => x));
                 Frame.AssertNear(StandInServer.ChannelColor(1), forward[0].At(5, 5));
@@ -96,12 +100,30 @@ namespace Vms.Tests
         }
 
         [Fact]
-        public void TimeBeforeTheSpanStartsAtItsFirstFrame()
+        public void PlayingIntoTheEndOfTheRecordingStopsAsking()
         {
             using (var f = new VideoFixture())
             {
                 var frames = new BlockingCollection<Frame>();
                 var source = f.Source(2, frames);
+                f.Ui.Run(() => source.StartArchive(Utc(f.Server.ArchiveTo - 1000)));
+                SkipUntil(frames, x => x.Time == Utc(f.Server.ArchiveTo));
+                var asked = f.Server.ArchiveRequests;
+                System.Threading.Thread.Sleep(2000);
+                Assert.InRange(f.Server.ArchiveRequests - asked, 0, 2);
+            }
+        }
+
+        [Fact]
+        public void StartTimesOutsideTheSpan()
+        {
+            using (var f = new VideoFixture())
+            {
+                var frames = new BlockingCollection<Frame>();
+                var source = f.Source(2, frames);
+                f.Ui.Run(() => source.StartArchive(Utc(f.Server.ArchiveTo + 60000)));
+                Assert.False(frames.TryTake(out _, 1000));
+                Assert.Equal(1, f.Server.ArchiveRequests);
                 f.Ui.Run(() => source.StartArchive(Utc(f.Server.ArchiveFrom - 3600000)));
                 Assert.Equal(Utc(f.Server.ArchiveFrom), ClientFixture.Next(frames).Time);
             }

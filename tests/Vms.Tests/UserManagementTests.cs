@@ -28,6 +28,7 @@ namespace Vms.Tests
                 var user = f.Ui.Run(() => users.CreateUser());
                 f.Ui.Run(() => { user.Title = "operator"; user.FullName = "Op One"; user.EMail = "op@example.org"; user.Password = "pw1"; user.Enabled = true; });
                 Ok(f, () => user.SaveAsync());
+                Assert.False(f.Ui.Run(() => user.Changed));
                 var id = f.Ui.Run(() => user.Id);
                 Assert.NotEqual(0, id);
 
@@ -35,6 +36,7 @@ namespace Vms.Tests
                 Assert.Equal(("operator", "Op One", "op@example.org", true), f.Ui.Run(() => (read.Title, read.FullName, read.EMail, read.Enabled)));
                 f.Ui.Run(() => { read.FullName = "Op Two"; });
                 Ok(f, () => read.SaveAsync());
+                Assert.False(f.Ui.Run(() => read.Changed));
                 Assert.Equal("Op Two", Ok(f, () => users.GetUsersAsync()).Single(u => u.Id == id).FullName);
 
                 using (var second = new ClientFixture())
@@ -68,6 +70,7 @@ namespace Vms.Tests
                 var group = f.Ui.Run(() => users.CreateUserGroup());
                 f.Ui.Run(() => group.Title = "Guards");
                 Ok(f, () => group.SaveAsync());
+                Assert.False(f.Ui.Run(() => group.Changed));
                 var groupId = f.Ui.Run(() => group.Id);
                 f.Ui.Run(() => group.Title = "Night guards");
                 Ok(f, () => group.SaveAsync());
