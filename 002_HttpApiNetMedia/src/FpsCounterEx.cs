@@ -72,7 +72,7 @@ internal class FpsCounterEx {
         var tNow = GetTicks();
         // One interval, in whole ms, is shared by every window, so all windows stay in step and
         // differ only in how much history they keep.
-        var wt = (tNow - _lastTicks) / 10000;
+        var wt = (tNow - _lastTicks) * 1000 / Stopwatch.Frequency;
         _lastTicks = tNow;
         // Each window trims to its own size before adding, so its sum always matches the queue
         // beside it.

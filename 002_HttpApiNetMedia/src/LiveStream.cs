@@ -195,6 +195,9 @@ public class LiveStream : Stream {
         lock (_sync) {
             if (_playThread != null)
                 throw new InvalidOperationException("Stream is already running");
+            // A stream started again after Stop gets a token that is not cancelled.
+            if (_permanentCancel.IsCancellationRequested)
+                _permanentCancel = new CancellationTokenSource();
 
             _playThread = new Thread(PlayThreadProc)
                 {Name = $"{this} - playback thread"};

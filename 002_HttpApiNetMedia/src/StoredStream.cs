@@ -238,7 +238,7 @@ namespace HttpApiNetMedia
 
 
                                     // The first X-VMS-Error value is reported, and the loop waits
-                                    // again before retrying.
+                                    // again before retrying, as after any other error status.
                                     if (request.ResponseHeaders.Contains("X-VMS-Error"))
                                     {
                                         foreach (var error in request.ResponseHeaders.GetValues("X-VMS-Error"))
@@ -249,6 +249,8 @@ namespace HttpApiNetMedia
                                         _permanentCancel.Token.WaitHandle.WaitOne(ReconnectDelayMs);
                                         continue;
                                     }
+                                    if (rs != HttpStatusCode.OK)
+                                        _permanentCancel.Token.WaitHandle.WaitOne(ReconnectDelayMs);
                                 }
                                 finally
                                 {
@@ -268,9 +270,9 @@ namespace HttpApiNetMedia
                 {
                     DumpRawVideoSamples();
                 }
+                // Also after a failed request, so the server does not keep the session.
+                await RemoveSessionAsync();
             }
-
-            await RemoveSessionAsync();
         }
 
         /// <summary>
@@ -389,7 +391,10 @@ namespace HttpApiNetMedia
                                     if (!decoder.Decode(new BufferPointer(rsi.Bytes.Pointer, rsi.H2.DataSize), (uint)o2.Format, o2.ScaleFactor, o2.X, o2.Y, ref convertedSample.Sample, ref convertedSample.Width, ref convertedSample.Height))
                                     {
                                         // A failed decode ends this group and makes the next video
-                                        // sample set up the decoder again.
+                                        // sample set up the decoder again; its empty frame is not
+                                        // shown.
+                                        convertedSamples.Remove(convertedSample);
+                                        BufferHelpersU.Return(convertedSample.Sample);
                                         started = false;
                                         break;
                                     }
@@ -480,8 +485,9 @@ namespace HttpApiNetMedia
             var client = Helpers.CreateHttpClientForServer(_locationConfig);
             using (var message = new HttpRequestMessage(HttpMethod.Get, $"/v2/archive/{_channelId}/createSession"))
             {
-                var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead);
-                return await response.Content.ReadAsStringAsync();
+                using (var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead))
+                    // An error status creates no session.
+                    return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : "";
             }
         }
 

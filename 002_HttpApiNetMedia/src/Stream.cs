@@ -22,7 +22,7 @@ namespace HttpApiNetMedia
         // non-serializable stuff
 
         [NonSerialized]
-        protected readonly CancellationTokenSource _permanentCancel = new CancellationTokenSource();
+        protected CancellationTokenSource _permanentCancel = new CancellationTokenSource();
 
         /// <summary>
         /// Guards the thread references and _isPlaying, which are touched by the caller and both
@@ -78,6 +78,9 @@ namespace HttpApiNetMedia
                 if (_playThread != null || _readThread != null) {
                     throw new InvalidOperationException("Stream is already running");
                 }
+                // A stream started again after Stop gets a token that is not cancelled.
+                if (_permanentCancel.IsCancellationRequested)
+                    _permanentCancel = new CancellationTokenSource();
             }
 
             DefaultLog.Debug(LF2.Func_($"{this}"));

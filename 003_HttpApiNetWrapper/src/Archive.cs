@@ -18,19 +18,18 @@ namespace HttpApiNetWrapper
     {
         /// <summary>
         /// Asks the server for the channel's recording time range and reads the JSON body as a
-        /// Boundary.
+        /// Boundary; null when the server answers with an error status.
         /// </summary>
         public async Task<Boundary> GetBoundariesAsync()
         {
             var http = _server.HttpClient;
             using (var message = new HttpRequestMessage(HttpMethod.Get, $"/archive/{_channel.Id}/boundaries"))
+            // 10 seconds into the future
+            using (var cancelTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            using (var responseMessage = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancelTokenSource.Token))
             {
-                // 10 seconds into the future
-                var cancelTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var token = cancelTokenSource.Token;
-                // The status code is not checked, so an error body is handed to the deserializer
-                // as it stands.
-                var responseMessage = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
+                if (!responseMessage.IsSuccessStatusCode)
+                    return null;
 
                 var utf8Encoding = Encoding.UTF8;
                 // The body is decoded as UTF-8 whatever charset the response declares.

@@ -31,9 +31,8 @@ public static class DefaultSearchPath
 
         if (!found) return;
 
-        // The relative path found from the working directory is combined with the assembly
-        // directory, so both need to match for PATH to point at the right folder.
-        var replacement = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "", pathToFfmpegSearchPath);
+        // The path found from the working directory is made absolute, so PATH names that folder.
+        var replacement = Path.GetFullPath(pathToFfmpegSearchPath);
 
         var originalPath = Environment.GetEnvironmentVariable("PATH");
         // Prepending makes these libraries win over any other copy already on PATH for the

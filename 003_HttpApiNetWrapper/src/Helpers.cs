@@ -23,9 +23,7 @@ namespace HttpApiNetWrapper
                 return a == null && b == null;
             }
 
-            // Only the first Math.Min(a.Length, b.Length) characters are compared, so "abc" and
-            // "ABCDEF" return true.
-            return String.Compare(a, 0, b, 0, Math.Min(a.Length, b.Length), StringComparison.InvariantCultureIgnoreCase) == 0;
+            return String.Equals(a, b, StringComparison.InvariantCultureIgnoreCase);
         }
 
         public static T[] Enumerate<T>(this IEnumerable<T> e)

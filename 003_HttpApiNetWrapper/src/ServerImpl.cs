@@ -86,13 +86,13 @@ namespace HttpApiNetWrapper
 		/// <returns>描述异步操作的 <see cref="Task"/>。</returns>
 		public async Task ActivateUserButtonAsync(int buttonId)
 		{
-			// This uses the HttpClient property, which builds a new client on each access, not the
-			// HttpClientManager client used by the user-management calls. The task completes once
-			// the response headers arrive, and the status code is not inspected; the response is
-			// disposed so that its connection is free for the next request.
+			// This uses the HttpClient property, the shared client of this server's Location. The
+			// task completes once the response headers arrive and throws on an error status; the
+			// response is disposed so that its connection is free for the next request.
 			using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Get, $"/userButton/{buttonId}/activate"))
-			using (await HttpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead))
+			using (var response = await HttpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead))
 			{
+				response.EnsureSuccessStatusCode();
 			}
 		}
 		#endregion

@@ -764,7 +764,9 @@ namespace Vms.Client
             // later on the dispatcher, so by then GetWrapperChannel looks up the new server.
             if (ServerId != channelDescriptor.Server)
             {
-                RestartLiveStream(_isMain);
+                // Only a running live stream follows the channel; archive playback stays as it is.
+                if (_liveStream != null)
+                    RestartLiveStream(_isMain);
                 ServerId = channelDescriptor.Server;
             }
 

@@ -160,6 +160,7 @@ namespace Vms.Client
         public async Task SaveAsync()
         {
             var wrapperSearchCriteria = new List<IExternalEventSearchCriteria>();
+            IEnumerable<SearchCriterion> saved;
 
             lock (_sync)
             {
@@ -167,12 +168,13 @@ namespace Vms.Client
                 foreach (var criterion in this.SearchCriteria)
                     wrapperSearchCriteria.Add(GetWrapperSearchCriterion(criterion));
 
-                // Recorded as saved before the server call. If the update fails, Changed still
-                // reports false.
-                _searchCriteria = this.SearchCriteria;
+                saved = this.SearchCriteria;
             }
 
             await _externalService.UpdateSearchCriteria(0, wrapperSearchCriteria);
+            // Recorded as saved only once the server took it, so a failed update stays Changed.
+            lock (_sync)
+                _searchCriteria = saved;
         }
 
         public async Task RegisterAsync()

@@ -38,8 +38,7 @@ namespace Vms.Client
                 {
                     id.AddOption ( value.Id );
                     title.AddOption ( value.Title );
-                    // Color is a string, so a null Color throws NullReferenceException here.
-                    color.AddOption ( value.Color.ToString() );
+                    color.AddOption ( value.Color );
                 }
                 return _members = new List<SearchCriterion> { id, title , color };
             }

@@ -185,11 +185,15 @@ namespace Vms.Client
                 // A Server of 0 means the button belongs to the main server.
                 int serverId = button.Server == 0 ? MainServerId : button.Server;
 
-                if (_monitors.ContainsKey(serverId))
+                ServerMonitor monitor = null;
+                // Monitor threads and Terminate change the map, so it is read under the lock.
+                lock (_sync)
+                    if (_monitors.ContainsKey(serverId))
+                        monitor = _monitors[MainServerId];
+                if (monitor != null)
                 {
                     // The serverId check above only gates the call; the button is always activated
                     // through the main server's session, whatever server owns it.
-                    var monitor = _monitors[MainServerId];
                     var httpApiSession = monitor.FindServerById(MainServerId);
                     // A null session leaves task null, and nothing is awaited.
                     var task = httpApiSession?.ActivateUserButtonAsync(button.Id);
@@ -571,6 +575,9 @@ namespace Vms.Client
                         _internalChannels = _internalChannels
                             .Where(x => !uids.Contains(x.Key))
                             .ToDictionary(k => k.Key, v => v.Value);
+                        // Its published channels go too, on the thread that owns _Channels.
+                        var ids = monitor.GetChannels().Keys.ToArray();
+                        _dispatcher.Dispatch(arg => { foreach (var id in ids) _Channels.Remove(id); }, null);
 
                         var resourceIds = monitor.GetResources().Select(resource => resource.Value.Id);
 
@@ -599,6 +606,9 @@ namespace Vms.Client
         {
             Log.Info(LogFormat.Func("OnResourcesUpdatedInternal"));
 
+            // Servers that are no longer listed drop their channels before the snapshot below.
+            ReviewRunningMonitors(serverMonitor);
+
             Dictionary<Guid, ChannelDescriptor> internalChannelsSnapshot;
             lock (_sync)
             {
@@ -609,8 +619,6 @@ namespace Vms.Client
                 // threads change it.
                 internalChannelsSnapshot = _internalChannels.ToDictionary(x => x.Key, x => x.Value);
             }
-
-            ReviewRunningMonitors(serverMonitor);
 
             _dispatcher.Dispatch(arg =>
             {

@@ -263,9 +263,11 @@ namespace Vms.Controls
                 }
 
                 // Redraws the last frame at once so the window is not blank until the next frame
-                // arrives.
+                // arrives. A retry after a lost target has no bitmap left to draw.
                 SafeRender(() =>
                 {
+                    if (_renderBitmap == null)
+                        return;
                     _renderTarget.DrawBitmap(_renderBitmap, 
                                             new RawRectangleF(0, 0, _renderTarget.Size.Width, _renderTarget.Size.Height), 
                                             1.0f, 

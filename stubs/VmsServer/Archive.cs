@@ -34,6 +34,11 @@ namespace VmsServer
         /// </summary>
         public int ArchiveRequests { get; private set; }
 
+        /// <summary>
+        /// The time of a recorded frame whose data is not an image, as in a damaged recording.
+        /// </summary>
+        public long UndecodableFrameTime { get; set; } = -1;
+
         private partial bool RouteMore(Request request, string[] parts, int id, TcpClient client, NetworkStream stream)
         {
             if (parts.Length == 3 && parts[0] == "archive" && parts[2] == "boundaries" && _channels.ContainsKey(id))
@@ -100,7 +105,7 @@ namespace VmsServer
             for (var n = first; n < Math.Min(first + KeyFrameInterval, ArchiveFrames); n++)
             {
                 var time = ArchiveFrom + n * ArchiveFrameMs;
-                var sample = Sample(DrawFrame(channelId, SubSize, n, time), SubSize, time, n % KeyFrameInterval == 0 ? KeyFrame : 0);
+                var sample = Sample(time == UndecodableFrameTime ? new byte[64] : DrawFrame(channelId, SubSize, n, time), SubSize, time, n % KeyFrameInterval == 0 ? KeyFrame : 0);
                 body.Write(sample, 0, sample.Length);
                 body.Write(delimiter, 0, delimiter.Length);
             }

@@ -116,13 +116,28 @@ namespace VmsServer
         }
 
         /// <summary>
-        /// Ends every resource update stream, as when the server drops its sessions.
+        /// Stops listing a server, and tells connected clients.
+        /// </summary>
+        public void RemoveServer(int id)
+        {
+            lock (_sync)
+            {
+                _servers.RemoveAll(s => (int)s["Id"] == id);
+                Publish(new JObject { ["Removed"] = new JObject { ["Servers"] = new JArray(id) } });
+            }
+        }
+
+        /// <summary>
+        /// Ends every resource update stream and forgets the archive sessions, as when the server
+        /// drops its sessions.
         /// </summary>
         public void DropSessions()
         {
             lock (_sync)
                 foreach (var subscriber in _updateSubscribers)
                     subscriber.CompleteAdding();
+            lock (_archiveSessions)
+                _archiveSessions.Clear();
         }
 
         private void Publish(JObject update)
@@ -212,7 +227,7 @@ namespace VmsServer
                 case "clientApi" when request.Path == "/clientApi/resources/updates":
                     StreamUpdates(client, stream);
                     return false;
-                case "userButton" when parts.Length == 3 && parts[2] == "activate":
+                case "userButton" when parts.Length == 3 && parts[2] == "activate" && _resources.Any(r => (int)r["Id"] == id):
                     lock (ButtonActivations)
                         ButtonActivations.Add(id);
                     return WriteJson(stream, new JObject());

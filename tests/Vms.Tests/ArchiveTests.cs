@@ -33,6 +33,32 @@ namespace Vms.Tests
         }
 
         [Fact]
+        public void BoundariesOfAChannelTheServerNoLongerHasAreNone()
+        {
+            using (var server = new StandInServer(System.Net.IPAddress.Loopback, 0, ClientFixture.Password))
+            using (var factory = new HttpApiNetWrapper.Factory())
+            {
+                var updated = new BlockingCollection<int>();
+                var monitor = ClientFixture.StartMonitor(factory, server.Port, updated, new BlockingCollection<HttpApiNetWrapper.ServerMonitor.DisconnectedEventArgs>());
+                ClientFixture.Next(updated);
+                var archive = monitor.FindChannelByDescriptor(monitor.GetChannels()[2]).Archives[HttpApiNetWrapper.HttpApiObjects.Streams.Primary].Single();
+                Assert.Equal(server.ArchiveTo, archive.GetBoundariesAsync().Result.To);
+                server.RemoveChannel(2);
+                Assert.Null(archive.GetBoundariesAsync().Result);
+                monitor.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void ReadingARequestThatGotNoResponseFails()
+        {
+            var request = new HttpApiNetWrapper.Functional.MultipartRequest2(new System.Net.Http.HttpClient());
+            var read = System.Threading.Tasks.Task.Run(() => request.GetAtLeastOneMessageAsync(System.Threading.CancellationToken.None));
+            Assert.True(((IAsyncResult)read).AsyncWaitHandle.WaitOne(5000), "the read goes on");
+            Assert.IsType<InvalidOperationException>(read.Exception.InnerException);
+        }
+
+        [Fact]
         public void ArchivePlaysForwardFasterAndBackward()
         {
             using (var f = new VideoFixture())
@@ -111,6 +137,31 @@ namespace Vms.Tests
                 var asked = f.Server.ArchiveRequests;
                 System.Threading.Thread.Sleep(2000);
                 Assert.InRange(f.Server.ArchiveRequests - asked, 0, 2);
+
+                // A session the server forgot is answered with an error status and no error code.
+                f.Ui.Run(() => source.StartArchive(Utc(f.Server.ArchiveFrom)));
+                ClientFixture.Next(frames);
+                f.Server.DropSessions();
+                System.Threading.Thread.Sleep(2000);
+                asked = f.Server.ArchiveRequests;
+                System.Threading.Thread.Sleep(2000);
+                Assert.InRange(f.Server.ArchiveRequests - asked, 0, 2);
+            }
+        }
+
+        [Fact]
+        public void AFrameThatDoesNotDecodeIsNotShown()
+        {
+            using (var f = new VideoFixture())
+            {
+                var frames = new BlockingCollection<Frame>();
+                var source = f.Source(2, frames);
+                var start = f.Server.ArchiveFrom + 60000;
+                f.Server.UndecodableFrameTime = start + 2 * StandInServer.ArchiveFrameMs;
+                f.Ui.Run(() => source.StartArchive(Utc(start)));
+                var shown = Take(frames, 6);
+                Assert.DoesNotContain(Utc(f.Server.UndecodableFrameTime), shown.Select(x => x.Time));
+                Assert.True(shown.Last().Time > Utc(f.Server.UndecodableFrameTime));
             }
         }
 

@@ -91,6 +91,21 @@ namespace Vms.Tests
             });
         }
 
+        /// <summary>
+        /// A wrapper monitor of the server at port, connecting; its resource batches and
+        /// disconnects go to the collections.
+        /// </summary>
+        public static HttpApiNetWrapper.ServerMonitor StartMonitor(HttpApiNetWrapper.Factory factory, int port, BlockingCollection<int> updated,
+            BlockingCollection<HttpApiNetWrapper.ServerMonitor.DisconnectedEventArgs> disconnected)
+        {
+            var location = new HttpApiNetWrapper.HttpApiLocation { Host = "127.0.0.1", Port = (ushort)port, User = StandInServer.AdminUser, Password = Password };
+            var monitor = factory.CreateServerMonitor(new HttpApiNetWrapper.ServerMonitor.Config { Location = location });
+            monitor.OnResourcesUpdated += (s, e) => { updated.Add(0); return Task.FromResult(0); };
+            monitor.OnDisconnected += (s, e) => { disconnected.Add(e); return Task.FromResult(0); };
+            monitor.BeginConnect();
+            return monitor;
+        }
+
         public static T Next<T>(BlockingCollection<T> events)
         {
             Assert.True(events.TryTake(out var e, Wait), $"no {typeof(T).Name}");

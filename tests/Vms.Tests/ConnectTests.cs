@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using HttpApiNetWrapper;
 using Vms.Client;
 using Vms.Common;
 using VmsServer;
@@ -82,6 +87,9 @@ namespace Vms.Tests
                 f.NextWhere(channels, e => e.Values.Count == 3);
                 Assert.Equal("Camera 3", f.Ui.Run(() => f.Client.Channels[3].Title));
                 Assert.Equal($"127.0.0.2:{f.Server.Port}", f.Ui.Run(() => f.Client.Channels[3].Location));
+
+                f.Server.RemoveServer(StandInServer.MainServerId + 1);
+                f.NextWhere(channels, e => e.Values.Count == 2 && !e.Values.ContainsKey(3));
             }
         }
 
@@ -138,16 +146,12 @@ namespace Vms.Tests
         [Fact]
         public void FactoryMonitorReportsServersChannelsAndItsDisconnect()
         {
-            using (var server = new StandInServer(System.Net.IPAddress.Loopback, 0, ClientFixture.Password))
-            using (var factory = new HttpApiNetWrapper.Factory())
+            using (var server = new StandInServer(IPAddress.Loopback, 0, ClientFixture.Password))
+            using (var factory = new Factory())
             {
-                var location = new HttpApiNetWrapper.HttpApiLocation { Host = "127.0.0.1", Port = (ushort)server.Port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
-                var monitor = factory.CreateServerMonitor(new HttpApiNetWrapper.ServerMonitor.Config { Location = location });
-                var updated = new System.Collections.Concurrent.BlockingCollection<int>();
-                var disconnected = new System.Collections.Concurrent.BlockingCollection<HttpApiNetWrapper.ServerMonitor.DisconnectedEventArgs>();
-                monitor.OnResourcesUpdated += (s, e) => { updated.Add(0); return System.Threading.Tasks.Task.FromResult(0); };
-                monitor.OnDisconnected += (s, e) => { disconnected.Add(e); return System.Threading.Tasks.Task.FromResult(0); };
-                monitor.BeginConnect();
+                var updated = new BlockingCollection<int>();
+                var disconnected = new BlockingCollection<ServerMonitor.DisconnectedEventArgs>();
+                var monitor = ClientFixture.StartMonitor(factory, server.Port, updated, disconnected);
 
                 ClientFixture.Next(updated);
                 Assert.Equal(new[] { 1, 2 }, monitor.GetChannels().Keys.OrderBy(k => k));
@@ -155,10 +159,110 @@ namespace Vms.Tests
                 Assert.Equal(501, monitor.GetResources().Single().Key);
                 Assert.Equal("Server 101", monitor.FindServerById(StandInServer.MainServerId).Name);
                 Assert.Equal("Camera 1", monitor.FindChannelByDescriptor(monitor.GetChannels()[1]).Title);
+                Assert.Throws<System.Net.Http.HttpRequestException>(() => monitor.FindServerById(StandInServer.MainServerId).ActivateUserButtonAsync(999).GetAwaiter().GetResult());
 
                 monitor.Disconnect();
                 Assert.Equal(HttpApiNetWrapper.ServerMonitor.DisconnectReason.kUserRequested, ClientFixture.Next(disconnected).Reason);
             }
+        }
+
+        /// <summary>
+        /// A server on a free loopback port that hands each request to answer, which writes the
+        /// reply and returns false when it is done with the connection.
+        /// </summary>
+        static TcpListener RawServer(Func<StandInServer.Request, NetworkStream, bool> answer)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var client = listener.AcceptTcpClient();
+                        new Thread(() =>
+                        {
+                            try
+                            {
+                                using (client)
+                                {
+                                    var stream = client.GetStream();
+                                    StandInServer.Request request;
+                                    while ((request = StandInServer.Request.Read(stream)) != null && answer(request, stream)) { }
+                                }
+                            }
+                            catch (Exception) { }
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        static bool Send(NetworkStream stream, string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
+            return true;
+        }
+
+        /// <summary>
+        /// A monitor of a server that logs in anyone and answers the resource updates through
+        /// updates; check gets the monitor's batches and disconnects.
+        /// </summary>
+        static void RunMonitorAgainst(Func<NetworkStream, bool> updates, Action<BlockingCollection<int>, BlockingCollection<ServerMonitor.DisconnectedEventArgs>> check)
+        {
+            var listener = RawServer((request, stream) => request.Path == "/clientApi/login" ? Send(stream, "HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n") : updates(stream));
+            using (var factory = new Factory())
+            {
+                var updated = new BlockingCollection<int>();
+                var disconnected = new BlockingCollection<ServerMonitor.DisconnectedEventArgs>();
+                var monitor = ClientFixture.StartMonitor(factory, ((IPEndPoint)listener.LocalEndpoint).Port, updated, disconnected);
+                check(updated, disconnected);
+                monitor.Disconnect();
+            }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void UpdatesRefusedWithNoChallengeAreAskedOnce()
+        {
+            var asked = 0;
+            RunMonitorAgainst(stream =>
+            {
+                Interlocked.Increment(ref asked);
+                return Send(stream, "HTTP/1.1 401 Unauthorized\r\nContent-Length: 0\r\n\r\n");
+            }, (updated, disconnected) =>
+            {
+                Assert.Equal(ServerMonitor.DisconnectKind.ConnectFailed, ClientFixture.Next(disconnected).Kind);
+                Assert.Equal(1, asked);
+            });
+        }
+
+        [Fact]
+        public void AChunkSizeLineCutByTheEndOfARead()
+        {
+            var asked = 0;
+            RunMonitorAgainst(stream =>
+            {
+                Interlocked.Increment(ref asked);
+                // The second size line is longer than the first and comes in two writes.
+                Send(stream, "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\nC\r\n{\"Added\":{}}\r\n");
+                Thread.Sleep(300);
+                Send(stream, "10");
+                Thread.Sleep(300);
+                Send(stream, "\r\n{\"Removed\":{  }}\r\n");
+                stream.Read(new byte[1], 0, 1);
+                return false;
+            }, (updated, disconnected) =>
+            {
+                ClientFixture.Next(updated);
+                ClientFixture.Next(updated);
+                Assert.Empty(disconnected);
+                Assert.Equal(1, asked);
+            });
         }
     }
 }

@@ -31,6 +31,7 @@ namespace Vms.Tests
         {
             var values = new ValueListSearchCriterion { Name = "colour" };
             values.Values.Add(new ValueListSearchCriterionItem { Id = "1", Title = "Red", Color = "#f00" });
+            values.Values.Add(new ValueListSearchCriterionItem { Id = "2", Title = "Any" });
             return f.Ui.Run(() => f.Client.CreateExternalService(new SearchCriterion[] { new StringSearchCriterion { Name = "plate" }, values }, "{plates}", "Plates"));
         }
 
@@ -56,11 +57,11 @@ namespace Vms.Tests
 
                 var channel = f.Ui.Run(() => f.Client.Channels[1]);
                 Run(f, () => service.AddTargetAsync(channel));
-                var targetEvent = f.Ui.RunAsync(() => service.CreateTargetEventAsync("seen", "Plate seen"));
-                var targetAction = f.Ui.RunAsync(() => service.CreateTargetActionAsync("open", "Open gate"));
+                var targetEvent = f.Ui.RunAsync(() => service.CreateTargetEventAsync("seen", "Plate seen & read #1"));
+                var targetAction = f.Ui.RunAsync(() => service.CreateTargetActionAsync("open&close", "Open gate"));
                 Assert.Equal(new uint[] { 1 }, record.Targets);
-                Assert.Equal("Plate seen", record.TargetEvents["seen"]);
-                Assert.Equal("Open gate", record.TargetActions["open"]);
+                Assert.Equal("Plate seen & read #1", record.TargetEvents["seen"]);
+                Assert.Equal("Open gate", record.TargetActions["open&close"]);
                 Run(f, () => service.RemoveTargetAsync(channel));
                 Run(f, () => targetEvent.RemoveAsync());
                 Run(f, () => targetAction.RemoveAsync());
@@ -160,8 +161,15 @@ namespace Vms.Tests
                 var service = factory.CreateExternalService(new WrapperExternalService.Config(config,
                     new HttpApiNetWrapper.ApiObjects.ExternalServices.ExternalServiceRegistrationMessage { Title = "Counts", Guid = "{counts}" }, null));
                 var reports = new BlockingCollection<WrapperExternalService.ReportEventArgs>();
+                var connected = new BlockingCollection<WrapperExternalService.ConnectedEventArgs>();
+                var terminated = new BlockingCollection<int>();
                 service.ServiceReportRequest += (s, e) => { reports.Add(e); return Task.FromResult(0); };
+                service.OnConnected += (s, e) => { connected.Add(e); return Task.FromResult(0); };
+                service.Terminated += (s, e) => { terminated.Add(0); return Task.FromResult(0); };
                 service.Connect().Wait(ClientFixture.Wait);
+                Assert.Equal(1u, ClientFixture.Next(connected).ConnectResponse.ServerVersion);
+                service.SetTitleAsync("Counts & sums").Wait();
+                Assert.Equal("Counts & sums", (string)server.Service((int)service.Id).Registration["title"]);
 
                 var from = new DateTime(2026, 5, 1, 0, 0, 0, DateTimeKind.Utc);
                 var cookie = server.SendReportRequest((int)service.Id, new uint[] { 1 }, from, from.AddDays(1), "{}");
@@ -172,6 +180,10 @@ namespace Vms.Tests
                 report.Response.Finish();
                 WaitFor(() => server.Service((int)service.Id).Finished.ContainsKey(cookie));
                 Assert.Equal("3", (string)JObject.Parse((string)JObject.Parse(server.Service((int)service.Id).Results[cookie].Single())["eventData"])["count"]);
+
+                // Connecting again ends the session before it.
+                service.Connect().Wait(ClientFixture.Wait);
+                Assert.True(terminated.TryTake(out _, TimeSpan.FromSeconds(5)));
                 service.Terminate();
             }
         }

@@ -132,5 +132,24 @@ namespace Vms.Tests
                 Frame.AssertNear(StandInServer.ChannelColor(3), ClientFixture.Next(frames).At(10, 10));
             }
         }
+
+        [Fact]
+        public void ALiveStreamStartsAgainAfterStop()
+        {
+            using (var server = new StandInServer(System.Net.IPAddress.Loopback, 0, ClientFixture.Password))
+            {
+                var location = new HttpApiNetWrapper.HttpApiLocation { Host = "127.0.0.1", Port = (ushort)server.Port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
+                var stream = new HttpApiNetMedia.LiveStream(location, 1, false);
+                var widths = new BlockingCollection<int>();
+                stream.VideoSampleConverted += (s, e) => { widths.Add(e.Width); return System.Threading.Tasks.Task.FromResult(0); };
+                for (var i = 0; i < 2; i++)
+                {
+                    stream.Start(HttpApiNetMedia.DecodeOptions.Default);
+                    Assert.Equal(StandInServer.SubSize.Width, ClientFixture.Next(widths));
+                    stream.Stop();
+                    while (widths.TryTake(out _)) { }
+                }
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -52,6 +53,44 @@ namespace Vms.Tests
             Assert.Equal("localhost", portOnly.Host);
             Assert.Equal(81, portOnly.Port);
             Assert.Throws<FormatException>(() => HttpApiLocation.Parse("cams:web"));
+        }
+
+        [Fact]
+        public void ClientsAreKeptPerUserAndPassword()
+        {
+            HttpApiLocation Location(string user, string password) => new HttpApiLocation { Host = "clients.test", User = user, Password = password };
+            Assert.Same(Helpers.CreateHttpClientForServer(Location("ab", "c")), Helpers.CreateHttpClientForServer(Location("ab", "c")));
+            Assert.NotSame(Helpers.CreateHttpClientForServer(Location("ab", "c")), Helpers.CreateHttpClientForServer(Location("a", "bc")));
+        }
+
+        [Fact]
+        public void CompareNoCaseComparesTheWholeText()
+        {
+            Assert.True(Helpers.CompareNoCase("abc", "ABC"));
+            Assert.False(Helpers.CompareNoCase("abc", "ABCDEF"));
+            Assert.False(Helpers.CompareNoCase("", "a"));
+        }
+
+        [Fact]
+        public void SearchPathNamesTheFolderFoundFromTheWorkingDirectory()
+        {
+            var work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var found = Path.Combine(work, @".\lib\FFmpeg\bin\" + (IntPtr.Size == 8 ? "x64" : "x86"));
+            Directory.CreateDirectory(found);
+            var directory = Environment.CurrentDirectory;
+            var path = Environment.GetEnvironmentVariable("PATH");
+            try
+            {
+                Environment.CurrentDirectory = work;
+                DefaultSearchPath.Configure();
+                Assert.StartsWith(found + ";", Environment.GetEnvironmentVariable("PATH"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = directory;
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(work, true);
+            }
         }
     }
 }

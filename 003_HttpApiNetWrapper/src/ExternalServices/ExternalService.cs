@@ -34,7 +34,7 @@ namespace HttpApiNetWrapper.ExternalServices
         }
         public class DisconnectedEventArgs : EventArgs
         {
-            private Queue<EventDataImpl> UnsentEvents;
+            public Queue<EventDataImpl> UnsentEvents;
             public DisconnectedEventArgs(Queue < EventDataImpl> arg) { UnsentEvents = arg; }
         }
         public class RegisteredEventArgs : EventArgs
@@ -62,6 +62,7 @@ namespace HttpApiNetWrapper.ExternalServices
         {
             public readonly AutoResetEvent ConnectedEvent = new AutoResetEvent(false);
             public readonly AutoResetEvent ErrorEvent = new AutoResetEvent(false);
+            public ManualResetEvent TerminationHandle;
         }
         public class Config : CanBeConfiguredFromFactory
         {
@@ -175,7 +176,7 @@ namespace HttpApiNetWrapper.ExternalServices
             // new one starts.
             oldTerminationHandle?.Set();
 
-            var ctx = new ThreadContext();
+            var ctx = new ThreadContext { TerminationHandle = currentTerminationHandle };
             ThreadPool.QueueUserWorkItem(ThreadProc, ctx);               // Connect thread
 
             try
@@ -212,7 +213,7 @@ namespace HttpApiNetWrapper.ExternalServices
 
         public async Task SetTitleAsync(string title)
         {
-            await SendExternalServiceRequest($"/setExternalServiceTitle?id={_apiConfig.ExternalServiceId}&title={title}", HttpStatusCode.NoContent);
+            await SendExternalServiceRequest($"/setExternalServiceTitle?id={_apiConfig.ExternalServiceId}&title={Uri.EscapeDataString(title)}", HttpStatusCode.NoContent);
         }
 
         public async Task<bool> IsRegisteredAsync()
@@ -286,11 +287,14 @@ namespace HttpApiNetWrapper.ExternalServices
                 }
                 catch (Exception exception)
                 {
+                    // A failed registration or connect ends the caller's wait at once.
+                    ((ThreadContext)o).ErrorEvent.Set();
                     await this.InvokeHandlerEx(Disconnected, new DisconnectedEventArgs(null));
                     DefaultLog.Error(Helpers.MostInnerException(exception));
                 }
             }
-            while (_terminationHandle.WaitOne(ConnectTimeoutMs) == false);
+            // The handle of this connect, not the field that a later Connect replaces.
+            while (((ThreadContext)o).TerminationHandle.WaitOne(ConnectTimeoutMs) == false);
 
             await this.InvokeHandlerEx(Terminated, new TerminatedEventArgs());
 
@@ -317,7 +321,7 @@ namespace HttpApiNetWrapper.ExternalServices
                 // At most 60 tries with a 250 ms wait before each, about 15 s, the same as
                 // ConnectTimeoutMs. Termination during the wait leaves the response null and ends
                 // in the "Unexpected error" exception.
-                if (_terminationHandle.WaitOne(250)) break;
+                if (ctx.TerminationHandle.WaitOne(250)) break;
 
                 using (var resp = await SendExternalServiceInstanceRequest($"/connectExternalService"))
                 {
@@ -331,7 +335,7 @@ namespace HttpApiNetWrapper.ExternalServices
                             // other coded 500 aborts the attempt and the outer loop tries again
                             // later.
                             if (0x81360058 != code) throw new Exception("InternalServerError");
-                            if (_terminationHandle.WaitOne(250)) break;
+                            if (ctx.TerminationHandle.WaitOne(250)) break;
                             else continue;
                         }
                     }
@@ -387,7 +391,7 @@ namespace HttpApiNetWrapper.ExternalServices
                     while (true)
                     {
                         // The 10 s timeout only re-enters the loop; nothing else happens on it.
-                        handle = WaitHandle.WaitAny(new WaitHandle[] { _queHandle, _terminationHandle, notificationErrorHandle }, 10 * 1000);
+                        handle = WaitHandle.WaitAny(new WaitHandle[] { _queHandle, ctx.TerminationHandle, notificationErrorHandle }, 10 * 1000);
                         if (0 == handle)
                         {
                             // Que event ready
@@ -503,7 +507,7 @@ namespace HttpApiNetWrapper.ExternalServices
 
         public async Task AddTargetEvent(string type, string title)
         {
-            using (await SendExternalServiceInstanceRequest($"/addTargetEvent?type={type}&title={title}", HttpStatusCode.NoContent))
+            using (await SendExternalServiceInstanceRequest($"/addTargetEvent?type={Uri.EscapeDataString(type)}&title={Uri.EscapeDataString(title)}", HttpStatusCode.NoContent))
             {
                 DefaultLog.Debug(LF2.Func_(this, $"{type}, {title}"));
             }
@@ -511,7 +515,7 @@ namespace HttpApiNetWrapper.ExternalServices
 
         public async Task RemoveTargetEvent(string type)
         {
-            using (await SendExternalServiceInstanceRequest($"/removeTargetEvent?type={type}", HttpStatusCode.NoContent))
+            using (await SendExternalServiceInstanceRequest($"/removeTargetEvent?type={Uri.EscapeDataString(type)}", HttpStatusCode.NoContent))
             {
                 DefaultLog.Debug(LF2.Func_(this, $"{type}"));
             }
@@ -521,7 +525,7 @@ namespace HttpApiNetWrapper.ExternalServices
 
         public async Task AddTargetAction(string id, string title)
         {
-            using (await SendExternalServiceInstanceRequest($"/addTargetAction?id={id}&title={title}", HttpStatusCode.NoContent))
+            using (await SendExternalServiceInstanceRequest($"/addTargetAction?id={Uri.EscapeDataString(id)}&title={Uri.EscapeDataString(title)}", HttpStatusCode.NoContent))
             {
                 DefaultLog.Debug(LF2.Func_(this, $"{id}, {title}"));
             }
@@ -529,7 +533,7 @@ namespace HttpApiNetWrapper.ExternalServices
 
         public async Task RemoveTargetAction(string id)
         {
-            using (await SendExternalServiceInstanceRequest($"/removeTargetAction?id={id}", HttpStatusCode.NoContent))
+            using (await SendExternalServiceInstanceRequest($"/removeTargetAction?id={Uri.EscapeDataString(id)}", HttpStatusCode.NoContent))
             {
                 DefaultLog.Debug(LF2.Func_(this, $"{id}"));
             }
@@ -541,16 +545,15 @@ namespace HttpApiNetWrapper.ExternalServices
             var uri = new Uri(_apiConfig.PrependWithExternalServiceApiUri(location));
             HttpRequestMessage request = CreateRequest(uri, post_data, additional_headers);
             var resp = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-            // Any status other than the expected one throws; the response is not disposed on that
-            // path.
-            if(resp.StatusCode != expected_result) throw new Exception($"{this} - Request failed ({resp.StatusCode})");
+            // Any status other than the expected one disposes the response and throws.
+            if(resp.StatusCode != expected_result) { resp.Dispose(); throw new Exception($"{this} - Request failed ({resp.StatusCode})"); }
             return resp;
         }
 
         private async Task<HttpResponseMessage> SendExternalServiceInstanceRequest(string location, HttpStatusCode expected_result, string postData = null, string[][] additionalHeaders = null)
         {
             var resp = await SendExternalServiceInstanceRequest(location, postData, additionalHeaders);
-            if(resp.StatusCode != expected_result) throw new Exception($"{this} - Request failed ({resp.StatusCode})");
+            if(resp.StatusCode != expected_result) { resp.Dispose(); throw new Exception($"{this} - Request failed ({resp.StatusCode})"); }
             return resp;
         }
 

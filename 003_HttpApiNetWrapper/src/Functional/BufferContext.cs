@@ -35,6 +35,7 @@ namespace HttpApiNetWrapper.Functional
 
         ~BufferContext()
         {
+            Dispose();
         }
 
         public void Dispose()

@@ -343,11 +343,11 @@ namespace HttpApiNetWrapper.Functional
         {
             for (;;)
             {
-                // The search covers the whole array, not just buffer.Size, so stale bytes past
-                // Size could be matched.
+                // The search covers the whole array, so a match past buffer.Size is stale and
+                // counts as none.
                 var END_DELIMITER = new byte[] { 0x0d, 0x0a };
                 var pos = (int)buffer.Data.IndexOf(END_DELIMITER);
-                if (pos < 0)
+                if (pos < 0 || pos + END_DELIMITER.Length > buffer.Size)
                 {
                     return new ReadControl(true, buffer.Size, 0);
                 }

@@ -453,6 +453,9 @@ namespace HttpApiNetWrapper.Functional
                         var digest = Extensions.ComputeDigestHeader(_uri, _locationConfig.User, _locationConfig.Password, auth_param, _method);
                         AddHeader("Authorization: " + digest + "\r\n");
                     }
+                    else {
+                        throw new Exception(LF2.Func_("Failed to authorize"));
+                    }
                 }
                 else {
                     throw new Exception(LF2.Func_("Failed to authorize"));

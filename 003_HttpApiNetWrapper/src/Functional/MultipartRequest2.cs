@@ -67,7 +67,7 @@ namespace HttpApiNetWrapper.Functional
                 }
             }
 
-            ctx.Handle.Free();
+            ctx.Dispose();
         }
 
         [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -290,6 +290,9 @@ namespace HttpApiNetWrapper.Functional
                     if ((items.Count >= 1 && _reusableBufferPos == 0) || cancel.IsCancellationRequested) {
                         break;
                     }
+                }
+                else {
+                    throw new InvalidOperationException("MultipartRequest2 has no response to read");
                 }
                 
             }

@@ -125,8 +125,9 @@ namespace HttpApiNetWrapper.Functional
         protected bool Connect(int timeoutMs = _ConnectTimeoutMs)
         {
             _tcpClient.BeginConnect(_ep.Address, _ep.Port, HandleConnectImpl, this);
-            // Waits for the stream, TLS included, not just the TCP connection.
-            if (_connectedEvent.WaitOne(timeoutMs))
+            // Waits for the stream, TLS included, not just the TCP connection; a failed attempt
+            // ends the wait at once.
+            if (0 == WaitHandle.WaitAny(new WaitHandle[] { _connectedEvent, _terminationEvent }, timeoutMs))
             {
 				return true;
             }
@@ -168,6 +169,7 @@ namespace HttpApiNetWrapper.Functional
 			catch (Exception e)
 			{
 				DefaultLog.Error(e);
+				_terminationEvent.Set();
 				Terminate();
 			}
         }
@@ -245,9 +247,8 @@ namespace HttpApiNetWrapper.Functional
 			HttpClient hcToReturn = null;
 			HttpClient oldHc = null;
 
-			// The key is user and password joined; for example "ab"+"c" and "a"+"bc" give the same
-			// key.
-			var subKey = hal.User + hal.Password;
+			// The key is the user's length, the user and the password, so "ab"+"c" and "a"+"bc" differ.
+			var subKey = hal.User?.Length + ":" + hal.User + hal.Password;
 
 			lock (_sync)
 			{

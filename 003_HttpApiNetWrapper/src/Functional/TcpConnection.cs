@@ -80,6 +80,8 @@ namespace HttpApiNetWrapper.Functional
             // An empty buffer, or an offset at or past its end, would ask for a read of size 0.
             if (0 >= stat.ActualBufferSize || stat.Offset >= stat.ActualBufferSize)
             {
+                if (ShouldTerminateAfter(stat.Id))
+                    ActualTermination("CreateReadStateObj");
                 throw new InvalidOperationException("read of size 0 was requested");
             }
             return stat;
@@ -190,6 +192,8 @@ namespace HttpApiNetWrapper.Functional
             catch (Exception ex)
             {
                 // The receive never started, so the rented buffer is returned here.
+                if (ShouldTerminateAfter(state.Id))
+                    ActualTermination("BeginReceive");
                 BufferHelpers.Return(state.Buffer);
                 DefaultLog.Error(F.Func(ex.Message));
                 throw;
@@ -206,6 +210,8 @@ namespace HttpApiNetWrapper.Functional
             catch (Exception ex)
             {
                 //data not disposed, user must take care of it actively. possible leak
+                if (ShouldTerminateAfter(state.Id))
+                    ActualTermination("BeginReceive");
                 DefaultLog.Error(F.Func(ex.Message));
                 throw;
             }
@@ -213,12 +219,17 @@ namespace HttpApiNetWrapper.Functional
 
         protected IAsyncResult BeginSend(Bytes data, BufferSentFunc callback = null)
         {
+            var state = default(StateObject);
             try
             {
-                return BeginSendImpl(HandleSendVoid, CreateSendStateObj(data, callback));
+                state = CreateSendStateObj(data, callback);
+                return BeginSendImpl(HandleSendVoid, state);
             }
             catch (Exception ex)
             {
+                // An id is held only once the state object was made.
+                if (state.Connection != null && ShouldTerminateAfter(state.Id))
+                    ActualTermination("BeginSend");
                 // The callback also runs when the send could not start, so its owner can free the
                 // data.
                 callback?.Invoke(this, data);
@@ -260,6 +271,9 @@ namespace HttpApiNetWrapper.Functional
             catch (Exception ex)
             {
                 DefaultLog.Error(F.Func(ex.ToString()));
+                // A failed read or send no longer counts as pending, so the termination below can
+                // close the socket.
+                ShouldTerminateAfter(state.Id);
                 OnError(ex);
             }
             finally
@@ -285,6 +299,7 @@ namespace HttpApiNetWrapper.Functional
             try
             {
                 state.Stream.EndWrite(ar);
+                read = state.ActualBufferSize;
                 try
                 {
                     OnSend(new Bytes(state.Buffer.Data, read));
@@ -300,6 +315,9 @@ namespace HttpApiNetWrapper.Functional
             catch (Exception ex)
             {
                 DefaultLog.Error(F.Func(ex.ToString()));
+                // A failed read or send no longer counts as pending, so the termination below can
+                // close the socket.
+                ShouldTerminateAfter(state.Id);
                 OnError(ex);
             }
             finally

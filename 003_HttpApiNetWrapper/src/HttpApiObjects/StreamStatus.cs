@@ -35,8 +35,8 @@ namespace HttpApiNetWrapper.HttpApiObjects
 
 		public StreamStatus Copy()
 		{
-            // Resolution is copied deeply; a null Resolution throws here.
-            return new StreamStatus { Bitrate = Bitrate, Fps = Fps, Resolution = Resolution.Copy(), ImageType = ImageType };
+            // Resolution is copied deeply; a null Resolution stays null.
+            return new StreamStatus { Bitrate = Bitrate, Fps = Fps, Resolution = Resolution?.Copy(), ImageType = ImageType };
 		}
 	}
 }

@@ -48,15 +48,17 @@ namespace HttpApiNetWrapper.HttpApiObjects.ExternalService
         /// <returns>Copy of this object.</returns>
         public ExternalServiceConnectResponse CreateCopy()
         {
-	        // Only Title, the tokens, Targets and Events are copied; the version fields stay at
-	        // their defaults. Arrays are copied so the copy does not share them.
+	        // Arrays are copied so the copy does not share them.
 	        return new ExternalServiceConnectResponse
 	               {
 		               Title = Title,
 		               PushToken = PushToken,
 		               NotificationToken = NotificationToken,
 		               Targets = Targets?.ToArray(),
-		               Events = Events?.ToArray()
+		               Events = Events?.ToArray(),
+		               Version = Version,
+		               VersionText = VersionText,
+		               ServerVersion = ServerVersion
 	               };
         }
     }
