@@ -187,5 +187,23 @@ namespace Vms.Tests
                 service.Terminate();
             }
         }
+
+        [Fact]
+        public void AFailedConnectIsTriedAgain()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using (var factory = new Factory())
+            {
+                var config = new HttpApiConfig { Host = "127.0.0.1", Port = (ushort)port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
+                var service = factory.CreateExternalService(new WrapperExternalService.Config(config,
+                    new HttpApiNetWrapper.ApiObjects.ExternalServices.ExternalServiceRegistrationMessage { Title = "Counts", Guid = "{counts}" }, null));
+                for (var i = 0; i < 2; i++)
+                    Assert.ThrowsAny<Exception>(() => service.Connect().GetAwaiter().GetResult());
+                service.Terminate();
+            }
+        }
     }
 }
