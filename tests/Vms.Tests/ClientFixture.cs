@@ -92,6 +92,18 @@ namespace Vms.Tests
         }
 
         /// <summary>
+        /// A loopback port that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
+        /// <summary>
         /// A wrapper monitor of the server at port, connecting; its resource batches and
         /// disconnects go to the collections.
         /// </summary>

@@ -50,11 +50,7 @@ namespace Vms.Tests
             using (var f = new ClientFixture())
             {
                 var disconnected = f.Collect<NotificationDisconnectedEventArgs>((c, h) => c.NotificationDisconnected += h);
-                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-                f.Connect(port: port);
+                f.Connect(port: ClientFixture.FreePort());
                 var e = ClientFixture.Next(disconnected);
                 Assert.Equal(DisconnectReason.ConnectError, e.Reason);
                 Assert.False(e.ConnectionAborted);

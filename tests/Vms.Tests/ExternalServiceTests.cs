@@ -146,6 +146,13 @@ namespace Vms.Tests
             }
         }
 
+        static WrapperExternalService CreateThroughTheWrapper(Factory factory, int port)
+        {
+            var config = new HttpApiConfig { Host = "127.0.0.1", Port = (ushort)port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
+            return factory.CreateExternalService(new WrapperExternalService.Config(config,
+                new HttpApiNetWrapper.ApiObjects.ExternalServices.ExternalServiceRegistrationMessage { Title = "Counts", Guid = "{counts}" }, null));
+        }
+
         class Count : EventDataImpl
         {
             protected override IEnumerable<KeyValuePair<string, string>> GetEventDataDictionary() => new[] { new KeyValuePair<string, string>("count", "3") };
@@ -157,9 +164,7 @@ namespace Vms.Tests
             using (var server = new StandInServer(System.Net.IPAddress.Loopback, 0, ClientFixture.Password))
             using (var factory = new Factory())
             {
-                var config = new HttpApiConfig { Host = "127.0.0.1", Port = (ushort)server.Port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
-                var service = factory.CreateExternalService(new WrapperExternalService.Config(config,
-                    new HttpApiNetWrapper.ApiObjects.ExternalServices.ExternalServiceRegistrationMessage { Title = "Counts", Guid = "{counts}" }, null));
+                var service = CreateThroughTheWrapper(factory, server.Port);
                 var reports = new BlockingCollection<WrapperExternalService.ReportEventArgs>();
                 var connected = new BlockingCollection<WrapperExternalService.ConnectedEventArgs>();
                 var terminated = new BlockingCollection<int>();
@@ -191,15 +196,9 @@ namespace Vms.Tests
         [Fact]
         public void AFailedConnectIsTriedAgain()
         {
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
             using (var factory = new Factory())
             {
-                var config = new HttpApiConfig { Host = "127.0.0.1", Port = (ushort)port, User = StandInServer.AdminUser, Password = ClientFixture.Password };
-                var service = factory.CreateExternalService(new WrapperExternalService.Config(config,
-                    new HttpApiNetWrapper.ApiObjects.ExternalServices.ExternalServiceRegistrationMessage { Title = "Counts", Guid = "{counts}" }, null));
+                var service = CreateThroughTheWrapper(factory, ClientFixture.FreePort());
                 for (var i = 0; i < 2; i++)
                     Assert.ThrowsAny<Exception>(() => service.Connect().GetAwaiter().GetResult());
                 service.Terminate();

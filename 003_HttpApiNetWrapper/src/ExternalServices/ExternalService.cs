@@ -279,6 +279,7 @@ namespace HttpApiNetWrapper.ExternalServices
         /// </summary>
         private async void ThreadProc(object o)
         {
+            var ctx = (ThreadContext)o;
             do
             {
                 try
@@ -288,13 +289,13 @@ namespace HttpApiNetWrapper.ExternalServices
                 catch (Exception exception)
                 {
                     // A failed registration or connect ends the caller's wait at once.
-                    ((ThreadContext)o).ErrorEvent.Set();
+                    ctx.ErrorEvent.Set();
                     await this.InvokeHandlerEx(Disconnected, new DisconnectedEventArgs(null));
                     DefaultLog.Error(Helpers.MostInnerException(exception));
                 }
             }
             // The handle of this connect, not the field that a later Connect replaces.
-            while (((ThreadContext)o).TerminationHandle.WaitOne(ConnectTimeoutMs) == false);
+            while (ctx.TerminationHandle.WaitOne(ConnectTimeoutMs) == false);
 
             await this.InvokeHandlerEx(Terminated, new TerminatedEventArgs());
 
