@@ -40,9 +40,9 @@ namespace HttpApiNetMedia
         /// Returns true when the native call reports a picture. Width and height are written back
         /// through w and h, and dst receives the output buffer.
         /// </summary>
-        public bool Decode(BufferPointer frame, uint type, double sf, uint dstX, uint dstY, ref BufferPointer dst, ref int w, ref int h)
+        public bool Decode(BufferPointer frame, uint format, double scaleFactor, uint dstX, uint dstY, ref BufferPointer dst, ref int w, ref int h)
         {
-            return Interop.Decode_(EnsureInstance(), ref frame, type, sf, dstX, dstY, ref dst, ref w, ref h) != 0;
+            return Interop.Decode_(EnsureInstance(), ref frame, format, scaleFactor, dstX, dstY, ref dst, ref w, ref h) != 0;
         }
 
         public void Dispose()
@@ -87,7 +87,7 @@ namespace HttpApiNetMedia
                 EntryPoint = nameof(Decode_),
                 CharSet = CharSet.Ansi,
                 CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int Decode_(IntPtr decoder, ref BufferPointer frame, uint type, double sf, uint dstX, uint dstY, ref BufferPointer dst, ref int w, ref int h);
+            internal static extern int Decode_(IntPtr decoder, ref BufferPointer frame, uint format, double scaleFactor, uint dstX, uint dstY, ref BufferPointer dst, ref int w, ref int h);
         }
     }
 }
