@@ -10,10 +10,10 @@ internal class FpsCounter {
     private float _frame_times_sum;
 
     /// <summary>
-    /// Update starts as Update1, which only records a baseline, so the first call adds no interval.
+    /// Update starts as RecordStart, which only records a baseline, so the first call adds no interval.
     /// </summary>
     public FpsCounter(uint window_size = 100) {
-        Update = Update1;
+        Update = RecordStart;
         this._window_size = window_size;
     }
 
@@ -33,12 +33,12 @@ internal class FpsCounter {
 
     public Action Update { get; private set; }
 
-    private void Update1() {
+    private void RecordStart() {
         _lastTicks = GetTicks();
-        Update = Update2;
+        Update = RecordInterval;
     }
 
-    private void Update2() {
+    private void RecordInterval() {
         var tNow = GetTicks();
         // Stopwatch ticks divided by 10000 give ms only where the timestamp frequency is 10 MHz.
         var wt = (tNow - _lastTicks) / 10000;

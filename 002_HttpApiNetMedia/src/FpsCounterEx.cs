@@ -22,7 +22,7 @@ internal class FpsCounterEx {
     /// cast.
     /// </summary>
     public FpsCounterEx(params int[] window) {
-        Update = Update1;
+        Update = RecordStart;
         if (window == null) {
             _itemCount = 1;
             _window_sizes = new uint[1];
@@ -63,12 +63,12 @@ internal class FpsCounterEx {
         return string.Join(", ", list);
     }
 
-    private void Update1() {
+    private void RecordStart() {
         _lastTicks = GetTicks();
-        Update = Update2;
+        Update = RecordInterval;
     }
 
-    private void Update2() {
+    private void RecordInterval() {
         var tNow = GetTicks();
         // One interval, in whole ms, is shared by every window, so all windows stay in step and
         // differ only in how much history they keep.

@@ -51,11 +51,11 @@ internal class DecodeContext : IDisposable {
     /// when a previous value exists.
     /// </summary>
     private bool Equals(Header2 header) {
-        var diff1 = !(LastCodec == header.Codec);
-        var diff2 = !(LastWidth == header.Width && LastHeight == header.Height);
-        if (diff1 || diff2) {
-            if (LastCodec != null && diff1) { DefaultLog.Trace(LF2.Func_(this, $"{this} - codec change ({LastCodec} -> {header.Codec})")); }
-            if (LastWidth != null && diff2) { DefaultLog.Trace(LF2.Func_(this, $"{this} - resolution change ({LastWidth}x{LastHeight} -> {header.Width}x{header.Height})")); }
+        var codecChanged = !(LastCodec == header.Codec);
+        var sizeChanged = !(LastWidth == header.Width && LastHeight == header.Height);
+        if (codecChanged || sizeChanged) {
+            if (LastCodec != null && codecChanged) { DefaultLog.Trace(LF2.Func_(this, $"{this} - codec change ({LastCodec} -> {header.Codec})")); }
+            if (LastWidth != null && sizeChanged) { DefaultLog.Trace(LF2.Func_(this, $"{this} - resolution change ({LastWidth}x{LastHeight} -> {header.Width}x{header.Height})")); }
             return false;
         }
 

@@ -148,12 +148,12 @@ namespace HttpApiNetMedia
                                                                     break;
                                                                 var rsi = RawVideoSample.FromBasicBufferWithCopy(mes);
                                                                 // At forward speeds of 8 or more, only samples with
-                                                                // flag bit 0x1 set are queued, so fast playback
+                                                                // the key-frame flag set are queued, so fast playback
                                                                 // shows only those frames. Samples that cannot be
                                                                 // built from a message come back as null and are
                                                                 // skipped.
                                                                 if (rsi != null && (_speed < 8
-                                                                     || ((0x1 & (int)rsi.H2.Flags) != 0)))
+                                                                     || rsi.IsKeyFrame))
                                                                 {
                                                                     _rawVideoSamples.AddLast(rsi);
                                                                     _readingQueueFilled.Set();
@@ -187,12 +187,12 @@ namespace HttpApiNetMedia
                                                                     break;
 
                                                                 var rsi = RawVideoSample.FromBasicBufferWithCopy(mes);
-                                                                var keyframe = ((0x1 & (int)rsi.H2.Flags) != 0);
+                                                                var keyframe = rsi.IsKeyFrame;
                                                                 if (keyframe)
                                                                     lastAddedNode = nonFullKeyframeNode;
 
                                                                 // At reverse speeds of 8 or more (speed at or below
-                                                                // -8), only samples with flag bit 0x1 are kept;
+                                                                // -8), only key frames are kept;
                                                                 // lower speeds keep every sample.
                                                                 if (_speed > -8 || keyframe)
                                                                 {
@@ -305,7 +305,7 @@ namespace HttpApiNetMedia
                 var waitHandles = new[] { _permanentCancel.Token.WaitHandle, _readingQueueFilled };
                 while (!_permanentCancel.IsCancellationRequested)
                 {
-                    var index = WaitHandle.WaitAny(waitHandles, 15000);
+                    var index = WaitHandle.WaitAny(waitHandles, ReconnectDelayMs);
                     if (index == WaitHandle.WaitTimeout)
                     {
                         DefaultLog.Warn($"{this} - Wait timeout");
@@ -321,13 +321,13 @@ namespace HttpApiNetMedia
                         lock (_sync)
                         {
                             // Takes one group: the first sample plus everything up to, but not
-                            // including, the next sample with flag bit 0x1. Each group is decoded
+                            // including, the next key frame. Each group is decoded
                             // as a unit, so a group should start with a sample the decoder can
                             // begin from.
                             while (_rawVideoSamples.First != null && !_permanentCancel.IsCancellationRequested)
                             {
                                 var rs = _rawVideoSamples.First.Value;
-                                if (samples.First != null && ((0x1 & (int)rs.H2.Flags) != 0))
+                                if (samples.First != null && rs.IsKeyFrame)
                                     break;
 
                                 samples.AddLast(rs);
@@ -382,7 +382,7 @@ namespace HttpApiNetMedia
 
                                     var convertedSample = new VideoSampleConvertedEventArgs
                                                           {
-                                                              Sample = BufferHelpersU.Rent(25165824),
+                                                              Sample = BufferHelpersU.Rent(LiveStream.MaxNetworkSampleSize),
                                                               Time = rsi.H2.Time,
                                                               Format = (DecodedFormatType)o2.Format
                                                           };

@@ -68,7 +68,7 @@ namespace HttpApiNetMedia
             _mainStream = isMainStream;
         }
 
-        /// <summary> Kicks of the streaming asynchronously </summary>
+        /// <summary> Kicks off the streaming asynchronously </summary>
         public virtual void Start(DecodeOptions decodeOptions)
         {
             lock (_sync)
@@ -141,7 +141,7 @@ namespace HttpApiNetMedia
         public event AsyncEventHandler<RawVcaSampleObtainedEventArgs> RawVcaSampleObtained;
         /// <summary> raised when a video sample is extracted but not decoded </summary>
         public event AsyncEventHandler<RawVideoSampleObtainedEventArgs> RawVideoSampleObtained;
-        /// <summary> raised when an video sample's been succesfully decoded </summary>
+        /// <summary> raised when an video sample's been successfully decoded </summary>
         public event AsyncEventHandler<VideoSampleDecodedEventArgs> VideoSampleDecoded;
         /// <summary> regular pixel format, can be displayed as a separate video </summary>
         public event AsyncEventHandler<VideoSampleConvertedEventArgs> VideoSampleConverted;

@@ -6,7 +6,7 @@ namespace HttpApiNetMedia
         /// <summary>
         /// Zero, so an unset StreamError field reads as Unknown.
         /// </summary>
-        Unknown = default(int),
+        Unknown = 0,
         General = 1,
         NoArchive = 2
     }

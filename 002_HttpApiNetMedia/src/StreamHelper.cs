@@ -10,21 +10,19 @@ namespace HttpApiNetMedia
             // is called.
             switch (h2.Codec) {
                 case SampleCodec.H264:
-                    // Each codec is passed to the decoder's Init as a fixed unsigned numeric
-                    // identifier.
-                    decoder.Init(2u);
+                    decoder.Init((uint)DecoderMediaType.H264);
                     break;
 
                 case SampleCodec.H265:
-                    decoder.Init(7u);
+                    decoder.Init((uint)DecoderMediaType.H265);
                     break;
 
                 case SampleCodec.JPEG:
-                    decoder.Init(5u);
+                    decoder.Init((uint)DecoderMediaType.Jpeg);
                     break;
 
                 case SampleCodec.MPEG4:
-                    decoder.Init(1u);
+                    decoder.Init((uint)DecoderMediaType.Mpeg4);
                     break;
 
                 default:

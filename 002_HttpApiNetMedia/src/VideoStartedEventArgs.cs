@@ -2,7 +2,7 @@ namespace HttpApiNetMedia
 {
     using System;
 
-    /// <summary> Holds the *ValueOrRecordId*Started event metadata </summary>
+    /// <summary> Holds the VideoStarted event metadata </summary>
     public class VideoStartedEventArgs
         : EventArgs
     {

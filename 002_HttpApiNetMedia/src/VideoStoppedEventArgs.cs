@@ -2,7 +2,7 @@ namespace HttpApiNetMedia
 {
     using System;
 
-    /// <summary> Holds the *ValueOrRecordId*Stopped event metadata </summary>
+    /// <summary> Holds the VideoStopped event metadata </summary>
     public class VideoStoppedEventArgs
         : EventArgs
     {
