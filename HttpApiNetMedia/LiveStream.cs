@@ -157,7 +157,7 @@ public class LiveStream : Stream {
     [NonSerialized]
     private readonly FpsCounterEx _playbackFpsCounter = new FpsCounterEx(250, 2500);
     [NonSerialized]
-    private readonly TehCancel _tehCancel = new TehCancel();
+    private readonly CancellationSwap _cancellationSwap = new CancellationSwap();
 
     public LiveStream(Config config) : base(config) {
         DefaultLog.Trace(LF2.Func_(this, $"{this}"));
@@ -210,7 +210,7 @@ public class LiveStream : Stream {
     public override void Stop() {
         DefaultLog.Debug(LF2.Func_($"{this}"));
         // Cancels the token of the current request so a blocking wait ends before base.Stop runs.
-        _tehCancel.SwapCancel(null);
+        _cancellationSwap.SwapCancel(null);
         base.Stop();
     }
 
@@ -234,7 +234,7 @@ public class LiveStream : Stream {
         try {
             var rBuffer = new Bytes(new byte[MaxNetworkSampleSize]);
 
-            var cancelCts = _tehCancel.SwapCancel(new CancellationTokenSource());
+            var cancelCts = _cancellationSwap.SwapCancel(new CancellationTokenSource());
             var cfg = new ContinuousHttpRequest.Config();
             cfg.Add(_config?.Factory);
             cfg.Add(_locationConfig);

@@ -55,7 +55,7 @@ namespace HttpApiNetWrapper.ExternalServices
       _request = new Functional.HttpMultipartPushRequestImpl(DefaultLog, _uri);
       // Connects in the constructor, so building an instance opens a connection immediately; 15000
       // is passed as the connect timeout.
-      _request.Connect(15000);
+      _request.Connect(ExternalService.ConnectTimeoutMs);
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ namespace HttpApiNetWrapper.ExternalServices
       _uri = new Uri($"{_apiConfig.ExternalServiceInstanceUri}/pushExternalServiceEvents?token={_pushToken}");
       _request = new HttpMultipartPushRequestImpl(DefaultLog, _uri);
       // The connection opens during construction; PushEvent assumes it is already connected.
-      _request.Connect(15000);
+      _request.Connect(ExternalService.ConnectTimeoutMs);
     }
 
     public void PushEvent(EventDataImpl edi)

@@ -111,7 +111,7 @@ namespace HttpApiNetWrapper.ExternalServices
       );
       // Only opens the connection. Connect() must then be awaited to check the status code and
       // start the read loop.
-      _request.Connect(15000);
+      _request.Connect(ExternalService.ConnectTimeoutMs);
     }
 
     public override string ToString()
@@ -169,7 +169,7 @@ namespace HttpApiNetWrapper.ExternalServices
     {
       DefaultLog.Trace();
       byte[] buf = new byte[DefaultReceiveBufferSize];
-      var response = await _request.GetResponseHeaders((Bytes)buf, 15000);
+      var response = await _request.GetResponseHeaders((Bytes)buf, ExternalService.ConnectTimeoutMs);
       var code = (HttpStatusCode)response.StatusCode;
       // Any status other than 200 aborts the connection before the read loop starts.
       if (code != HttpStatusCode.OK)

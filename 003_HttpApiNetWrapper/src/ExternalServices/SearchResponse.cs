@@ -60,7 +60,7 @@ namespace HttpApiNetWrapper.ExternalServices
       DefaultLog.Debug($"Starting response ..");
       _uri = new Uri($"{_apiConfig.ExternalServiceInstanceUri}/pushExternalServiceSearchRequestResponse?cookie={_searchResponseCookie}");
       _request = new HttpMultipartPushRequestImpl(DefaultLog, _uri);
-      _request.Connect(15000);
+      _request.Connect(ExternalService.ConnectTimeoutMs);
     }
 
     /// <summary>

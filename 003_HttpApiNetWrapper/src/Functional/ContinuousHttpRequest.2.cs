@@ -229,12 +229,12 @@ namespace HttpApiNetWrapper.Functional
         {
             for (;;)
             {
-                if (buffer.Size <= _multipartBoundary2.Length)
+                if (buffer.Size <= _multipartBoundaryWithoutCrLf.Length)
                 {
                     return new ReadControl(true, buffer.Size, 0);
                 }
 
-                var bytes = Encoding.ASCII.GetBytes(_multipartBoundary2);
+                var bytes = Encoding.ASCII.GetBytes(_multipartBoundaryWithoutCrLf);
                 
                 //  try max of 2 indexes, 0 - for boundary, and maybe 1:st boundary is too big, so try to get 2nd boundary position
 
@@ -256,9 +256,9 @@ namespace HttpApiNetWrapper.Functional
 
                 // Example: a 20-byte boundary with the next one at index 120 gives a 100-byte
                 // body.
-                var messageLen = (int)indexes[1] - _multipartBoundary2.Length;
+                var messageLen = (int)indexes[1] - _multipartBoundaryWithoutCrLf.Length;
 
-                ProcessMultipartMessage(buffer, _multipartBoundary2.Length, messageLen);
+                ProcessMultipartMessage(buffer, _multipartBoundaryWithoutCrLf.Length, messageLen);
 
                 var posOfFullMessageEnd = (int)indexes[1];
 
@@ -269,9 +269,9 @@ namespace HttpApiNetWrapper.Functional
 
                 // The buffer holds only the trailing boundary, which opens the next message, so it
                 // is kept and parsing waits.
-                if (buffer.Size == posOfFullMessageEnd + _multipartBoundary2.Length)
+                if (buffer.Size == posOfFullMessageEnd + _multipartBoundaryWithoutCrLf.Length)
                 {
-                    return new ReadControl(true, _multipartBoundary2.Length, 0);
+                    return new ReadControl(true, _multipartBoundaryWithoutCrLf.Length, 0);
                 }
 
                 //remove processed

@@ -104,7 +104,7 @@ namespace HttpApiNetWrapper.Functional
         private bool _haveContentLength;
         private int _contentLength;
         protected string _multipartBoundary;
-        protected string _multipartBoundary2;
+        protected string _multipartBoundaryWithoutCrLf;
         private bool _isChunked;
         private ReadState _httpReadState;
         private InternalResponse _internalResponse;
@@ -493,7 +493,7 @@ namespace HttpApiNetWrapper.Functional
                         }
                         if (groups[3].Value.StartsWith("boundary=", StringComparison.InvariantCultureIgnoreCase)) {
                             _multipartBoundary = "\r\n--" + groups[3].Value.Substring("boundary=".Length) + "\r\n\r\n";
-                            _multipartBoundary2 = "--" + groups[3].Value.Substring("boundary=".Length) + "\r\n\r\n";
+                            _multipartBoundaryWithoutCrLf = "--" + groups[3].Value.Substring("boundary=".Length) + "\r\n\r\n";
                         } else {
                             throw new Exception(LF2.Func_<ContinuousHttpRequest>(this, "Could not parse multipart boundary"));
                         }

@@ -30,13 +30,13 @@ namespace HttpApiNetWrapper.Functional
         private bool _terminated = false;
         private readonly System.Net.Http.HttpClient _client;        
         private System.Net.Http.HttpResponseMessage _httpResponse = null;
-        private string _boundary1 = System.Guid.NewGuid().ToString();
+        private string _boundary = System.Guid.NewGuid().ToString();
         private Bytes _reusableBuffer;
         private int _reusableBufferPos;
         private readonly System.Collections.Generic.List<BufferContext> _buffers = new List<BufferContext>();
         private const int DefaultReceiveBufferSize = 50331648;
         private bool _compliantMultipart = false;
-        private byte[] _boundary1Bytes;
+        private byte[] _boundaryBytes;
         private readonly IntPtr _reusableBufferPtr;
         private IntPtr _boundaryBufferPtr;
         private AllocatorFn _allocator;
@@ -78,18 +78,18 @@ namespace HttpApiNetWrapper.Functional
 
         private void SetBoundary(string boundary)
         {
-            _boundary1 = "\r\n--" + boundary + "\r\n\r\n"; 
+            _boundary = "\r\n--" + boundary + "\r\n\r\n"; 
 
             if (!_compliantMultipart) {
                 // currently used VMS/apache doesnt take this dashes
-                _boundary1 = _boundary1.Substring(2);
+                _boundary = _boundary.Substring(2);
                 _compliantMultipart = true;
             }
 
-            _boundary1Bytes = System.Text.Encoding.ASCII.GetBytes(_boundary1);
+            _boundaryBytes = System.Text.Encoding.ASCII.GetBytes(_boundary);
 
             // pin once
-            CreateBufferHandle(_boundary1Bytes, out _boundaryBufferPtr);
+            CreateBufferHandle(_boundaryBytes, out _boundaryBufferPtr);
         }
 
         public HttpResponseHeaders ResponseHeaders { get; private set; }
@@ -177,8 +177,8 @@ namespace HttpApiNetWrapper.Functional
         
         int CheckBuffer(int offset = 0)
         {
-            for (int i = _reusableBufferPos - _boundary1.Length, j = offset; j <= i; ++j) {
-                int cmp = memcmp(_reusableBufferPtr + j, _boundaryBufferPtr, (UIntPtr)_boundary1.Length);
+            for (int i = _reusableBufferPos - _boundary.Length, j = offset; j <= i; ++j) {
+                int cmp = memcmp(_reusableBufferPtr + j, _boundaryBufferPtr, (UIntPtr)_boundary.Length);
                 if (cmp == 0) {
                     return j;
                 }
@@ -188,9 +188,9 @@ namespace HttpApiNetWrapper.Functional
 
         int CheckBufferOptimized()
         {
-            int available = _reusableBufferPos - _boundary1.Length;
+            int available = _reusableBufferPos - _boundary.Length;
             if (available >= 0) {
-                int cmp = memcmp(_reusableBufferPtr, _boundaryBufferPtr, (UIntPtr)_boundary1.Length);
+                int cmp = memcmp(_reusableBufferPtr, _boundaryBufferPtr, (UIntPtr)_boundary.Length);
                 if (cmp == 0) {
                     return 0;
                 }
@@ -205,7 +205,7 @@ namespace HttpApiNetWrapper.Functional
                 }
 
                 if (available >= totalSize) {
-                    int cmp = memcmp(_reusableBufferPtr + (int)totalSize, _boundaryBufferPtr, (UIntPtr)_boundary1.Length);
+                    int cmp = memcmp(_reusableBufferPtr + (int)totalSize, _boundaryBufferPtr, (UIntPtr)_boundary.Length);
                     if (cmp == 0) {
                         return (int)totalSize;
                     }
@@ -248,7 +248,7 @@ namespace HttpApiNetWrapper.Functional
 
                         _reusableBufferPos += read;
 
-                        if (_reusableBufferPos < _boundary1.Length) {
+                        if (_reusableBufferPos < _boundary.Length) {
                             continue;
                         }
 
@@ -259,7 +259,7 @@ namespace HttpApiNetWrapper.Functional
                                 break;
                             }
 
-                            int offset = termIndex + _boundary1.Length ;
+                            int offset = termIndex + _boundary.Length ;
                             int remaining = _reusableBufferPos - offset;
 
                             if (termIndex > 0) {
@@ -275,7 +275,7 @@ namespace HttpApiNetWrapper.Functional
                                 _reusableBufferPos = remaining;
                             }
                             else {
-                                if (_reusableBufferPos > _boundary1.Length) {
+                                if (_reusableBufferPos > _boundary.Length) {
                                     Array.Copy(_reusableBuffer.Data, offset, _reusableBuffer.Data, 0, remaining);
                                     _reusableBufferPos = remaining;
                                 }

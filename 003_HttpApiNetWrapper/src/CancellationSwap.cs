@@ -5,7 +5,7 @@ namespace HttpApiNetWrapper
     /// <summary>
     /// Holds the cancellation source of the running work; swapping in the next one cancels it.
     /// </summary>
-    public class TehCancel
+    public class CancellationSwap
     {
         private CancellationTokenSource _current;
 
