@@ -1,76 +1,93 @@
-using System;
 using System.Collections.Generic;
-using System.Dynamic;
-using HttpApiNetWrapper;
-using Vms.Common;
+using System.Threading.Tasks;
+using System;
 
 namespace Vms.Client
 {
-    public class ChannelsUpdatedEventArgs : EventArgs
+    /// <summary>
+    /// Основной интерфейс клиента.
+    /// </summary>
+    public interface IVmsClient
     {
-        /// <summary>
-        /// The client's own channel map, updated in place after the event.
-        /// </summary>
-        public Dictionary<int, IChannel> Values { get; internal set; } 
-    }
 
-    public class ExportStatusObtainedEventArgs
-    {
-        public string SessionId { get; internal set; }
 
         /// <summary>
-        /// Only the declared types are given here; ranges and units come from the server.
+        /// host name or computer IP-address where the server is running
         /// </summary>
-        public float Progress { get; internal set; }
-        public bool WorkStarted { get; internal set; }
-        public bool Generated { get; internal set; }
-        public bool Expired { get; internal set; }
-        public int Downloading { get; internal set; }
-        public DateTime StartTime { get; internal set; }
-        public DateTime EndTime { get; internal set; }
-        public DateTime NextTime { get; internal set; }
-        public DateTime RequestedStartTime { get; internal set; }
-        public DateTime RequestedEndTime { get; internal set; }
-        public string FileExtension { get; internal set; }
-        public string Title { get; internal set; }
-    }
-
-    public class NotificationConnectedEventArgs : EventArgs
-    {
-        public string Location { get; internal set; }
-    }
-
-    public class NotificationDisconnectedEventArgs : EventArgs
-    {
-        public bool ConnectionAborted { get; internal set; }
-        public Vms.Common.DisconnectReason Reason { get; internal set; }
-    }
-
-    public class UserButtonsUpdatedEventArgs : EventArgs
-    {
-        /// <summary>
-        /// Same dictionary the client keeps; Terminate sends it already cleared.
-        /// </summary>
-        public Dictionary<int, IUserButton> Values { get; internal set; } 
-    }
-    
-
-    public class VideoSourceStateUpdatedEventArgs : EventArgs
-    {
-        public SourceType Type { get; internal set; }
-
-        public DateTime Time { get; internal set; }
+        string Host { get; set; }
 
         /// <summary>
-        /// Ranges of the source state; the shown code sets none of these values.
+        /// port of the server at Host
         /// </summary>
-        public IEnumerable<Vms.Common.Range> Boundaries { get; internal set; }
+        int Port { get; set; }
+        /// <summary>
+        /// user name to connect vms
+        /// </summary>
+        string User { get; set; }
+        /// <summary>
+        /// password to connect to VMS
+        /// </summary>
+        string Password { get; set; }
+
+        /// <summary>
+        /// Use protected protocol (HTTPS)
+        /// </summary>
+        bool IsHttps { get; set; }
+        
+        /// <summary>
+        ///start async connection
+        /// </summary>
+        void BeginConnect();
+
+        /// <summary>
+        /// terminate the connection 
+        /// </summary>
+        void Terminate();
+        /// <summary>
+        /// Activates user button
+        /// </summary>
+        /// <param name="userButon">User button to be activated</param>
+        Task ActivateAsync(IUserButton userButon);
+
+        /// <summary>
+        /// Entry point for managing users and groups on the connected server.
+        /// </summary>
+        IUserManagement GetUserManagement();
+
+        /// <summary>
+        /// Creates a local external service; an id of 0 is the default when none is given.
+        /// </summary>
+        IExternalService CreateExternalService(IEnumerable<SearchCriterion> searchCriteria, string serviceType, string title, int id = 0);
+
+        /// <summary>
+        /// channel collection
+        /// </summary>
+        IReadOnlyDictionary<int, IChannel> Channels { get; }
+        
+        /// <summary>
+        /// user buttons
+        /// </summary>
+        IReadOnlyDictionary<int, IUserButton> UserButtons { get; }
+
+        /// <summary>
+        /// notification of user buttons changes
+        /// </summary>
+        event EventHandler<UserButtonsUpdatedEventArgs> UserButtonsUpdated;
+        
+        
+        /// <summary>
+        /// notification of channels changes
+        /// </summary>
+        event EventHandler<ChannelsUpdatedEventArgs> ChannelsUpdated;
+
+        /// <summary>
+        /// notification when new notifications are available
+        /// </summary>
+        event EventHandler<NotificationConnectedEventArgs> NotificationConnected;
+
+        /// <summary>
+        ///  notification when new notifications become unavailable
+        /// </summary>
+        event EventHandler<NotificationDisconnectedEventArgs> NotificationDisconnected;
     }
-
-
-    public class DownloadExportResult
-    {
-        public bool IsSuccess { get; set; }
-    }
-
 }
