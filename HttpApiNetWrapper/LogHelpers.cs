@@ -43,7 +43,7 @@ namespace HttpApiNetWrapper
         /// Marks a value in log text (bold on an ANSI terminal when Vms.Client's colours are on);
         /// here plain.
         /// </summary>
-        public static string White2(this object s) => $"{s}";
+        public static string Bold(this object s) => $"{s}";
     }
 
     public static class LogExtensions

@@ -1,3 +1,4 @@
+using HttpApiNetWrapper.EmbeddedHelpers;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Vms.Common;
@@ -403,7 +404,7 @@ namespace Vms.Client
 
             List<Range> ranges = new List<Range>();
             BoundaryMap archiveBoundaries = new Dictionary<Archive, Boundary>();
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime epoch = UnixTime.Epoch;
 
 
             IChannelEx wrapperChannel = GetWrapperChannel();
@@ -803,7 +804,7 @@ namespace Vms.Client
                     streamType = StreamType.Edge;
                     break;
             }
-            DateTime EpochTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime EpochTime = UnixTime.Epoch;
             // Local times are converted to UTC before turning into epoch milliseconds.
             long ThisTimeFrom = (long)(exportDescription.From.ToUniversalTime() - EpochTime).TotalMilliseconds;
             long ThisTimeTo = (long)(exportDescription.To.ToUniversalTime() - EpochTime).TotalMilliseconds;
@@ -838,7 +839,7 @@ namespace Vms.Client
                     severityNative = "critical";
                     break;
             }
-            long timeFrom = (long)(dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            long timeFrom = (long)(dateTime.ToUniversalTime() - UnixTime.Epoch).TotalMilliseconds;
 
             await GetWrapperChannel().CreateBookmarkAsync(title, severityNative, timeFrom);
         }
@@ -858,7 +859,7 @@ namespace Vms.Client
             {
                 sortOrderNative = "newerFirst";
             }
-            DateTime EpochTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime EpochTime = UnixTime.Epoch;
             // Server values beyond DateTime.MaxValue are clamped to it, so AddMilliseconds does
             // not throw.
             double maxMilliseconds = DateTime.MaxValue.Subtract(EpochTime).TotalMilliseconds;

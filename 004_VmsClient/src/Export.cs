@@ -1,3 +1,4 @@
+using HttpApiNetWrapper.EmbeddedHelpers;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -162,11 +163,11 @@ namespace Vms.Client
                                         Generated = exportStatus.Generated,
                                         Expired = exportStatus.Expired,
                                         Downloading = exportStatus.Downloading,
-                                        StartTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(exportStatus.StartTime),
-                                        EndTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(exportStatus.EndTime),
-                                        NextTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(exportStatus.NextTime),
-                                        RequestedStartTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(exportStatus.RequestedStartTime),
-                                        RequestedEndTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(exportStatus.RequestedEndTime),
+                                        StartTime = UnixTime.Epoch.AddMilliseconds(exportStatus.StartTime),
+                                        EndTime = UnixTime.Epoch.AddMilliseconds(exportStatus.EndTime),
+                                        NextTime = UnixTime.Epoch.AddMilliseconds(exportStatus.NextTime),
+                                        RequestedStartTime = UnixTime.Epoch.AddMilliseconds(exportStatus.RequestedStartTime),
+                                        RequestedEndTime = UnixTime.Epoch.AddMilliseconds(exportStatus.RequestedEndTime),
                                         FileExtension = exportStatus.FileExtension,
                                         Title = exportStatus.Title
                                     });

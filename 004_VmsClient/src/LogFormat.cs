@@ -10,14 +10,14 @@ namespace Vms.Client
     {
         /// <summary>
         /// The caller attributes let the compiler fill in the calling member, file and line. The
-        /// result looks like "export.cs:57 * StartAsync()".
+        /// result looks like "Export.cs:57 * StartAsync()".
         /// </summary>
         public static string Func(
             [CallerMemberName] string memberName = "",
             [CallerFilePath] string sourceFilePath = "",
             [CallerLineNumber] int sourceLineNumber = 0)
         {
-            return $"{Path.GetFileName(sourceFilePath)}:{sourceLineNumber} {C.White2("*")} {C.White(memberName)}()";
+            return $"{Path.GetFileName(sourceFilePath)}:{sourceLineNumber} {C.Bold("*")} {C.White(memberName)}()";
         }
 
         // Not using .NETs Win32 Console calls (cannot chance code page etc.), stick with ANSI Color codes
@@ -51,7 +51,7 @@ namespace Vms.Client
             /// <summary>
             /// Bold in the default colour, not a colour change.
             /// </summary>
-            static string _white2 => IfEnabled("\x1B[0;1m");
+            static string _bold => IfEnabled("\x1B[0;1m");
 
             public static string Red(object s)
             {
@@ -88,9 +88,9 @@ namespace Vms.Client
                 return $"{_white}{s}{_reset}";
             }
 
-            public static string White2(object s)
+            public static string Bold(object s)
             {
-                return $"{_white2}{s}{_reset}";
+                return $"{_bold}{s}{_reset}";
             }
 
             /// <summary>

@@ -1,3 +1,4 @@
+using HttpApiNetWrapper.EmbeddedHelpers;
 using System;
 using Vms.Common;
 
@@ -58,7 +59,7 @@ namespace Vms.Client
             Height = height;
             // Sample time is milliseconds since the Unix epoch, read as UTC: 1000 gives 1970-01-01
             // 00:00:01 UTC.
-            Time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(time);
+            Time = UnixTime.Epoch.AddMilliseconds(time);
             Format = format;
             Flags = flags;
             Data = data;

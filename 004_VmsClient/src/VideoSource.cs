@@ -1,3 +1,4 @@
+using HttpApiNetWrapper.EmbeddedHelpers;
 using System;
 using System.Collections.Generic;
 using Vms.Common;
@@ -87,7 +88,7 @@ namespace Vms.Client
 
             // The position is sent as milliseconds since the Unix epoch in UTC; a local time is
             // converted first. For example, 1970-01-01 00:00:01 UTC becomes 1000.
-            _owner.StartStoredStream(isMain, (long)time.ToUniversalTime().Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds, speed);
+            _owner.StartStoredStream(isMain, (long)time.ToUniversalTime().Subtract(UnixTime.Epoch).TotalMilliseconds, speed);
 
             _sourceType = SourceType.Record;
             OnVideoSourceStateUpdated(_sourceType, time, _ranges);
@@ -180,7 +181,7 @@ namespace Vms.Client
             // Boundaries from the live stream are ignored; only archive ranges are kept.
             if(stream == HttpApiNetWrapper.HttpApiObjects.Streams.Primary)
             { 
-                var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                var epoch = UnixTime.Epoch;
 
                 List<Range> ranges = new List<Range>();
 

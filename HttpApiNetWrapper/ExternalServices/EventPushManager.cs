@@ -43,7 +43,7 @@ namespace HttpApiNetWrapper.ExternalServices
       _apiConfig = cf.ApiConfig;
       _pushToken = cf.PushToken;
 
-      DefaultLog.Debug($"Starting event push connection ({_apiConfig.Location} / {_pushToken.White2()} ..");
+      DefaultLog.Debug($"Starting event push connection ({_apiConfig.Location} / {_pushToken.Bold()} ..");
       // The token goes into the query string unescaped, so it must already be valid in a URI.
       _uri = new Uri($"{_apiConfig.ExternalServiceInstanceUri}/pushExternalServiceEvents?token={_pushToken}");
       _request = new HttpMultipartPushRequestImpl(DefaultLog, _uri);
@@ -62,7 +62,7 @@ namespace HttpApiNetWrapper.ExternalServices
     /// </summary>
     public void Terminate()
     {
-      DefaultLog.Debug($"Stopping event push connection ({_apiConfig.Location.White2()}) ..");
+      DefaultLog.Debug($"Stopping event push connection ({_apiConfig.Location.Bold()}) ..");
       _request.Terminate();
     }
   }

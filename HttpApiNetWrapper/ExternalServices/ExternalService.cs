@@ -312,7 +312,7 @@ namespace HttpApiNetWrapper.ExternalServices
                 await RegisterAsync();
                 // The caller can persist the id the server assigned so the next start reuses it.
                 _configUpdater?.Invoke(this, _apiConfig);          // Update server configuration with assigned extsrc Id
-                DefaultLog.Debug(LF2.Func_(this, $"{_apiConfig} - Registered service id {C.White2(_apiConfig.ExternalServiceId)}"));
+                DefaultLog.Debug(LF2.Func_(this, $"{_apiConfig} - Registered service id {C.Bold(_apiConfig.ExternalServiceId)}"));
             }
 
             // Try connect
@@ -347,7 +347,7 @@ namespace HttpApiNetWrapper.ExternalServices
                     string json_connect_resp = await resp.Content.ReadAsStringAsync();
                     _externalServiceConnectResponse = JsonConvert.DeserializeObject<_Service>(json_connect_resp);
                     DefaultLog.Debug(LF2.Func_(this, $"'{_externalServiceConnectResponse.Title}' connected"));
-                    DefaultLog.Debug(LF2.Func_(this, $"Try {C.White2($"#{i + 1}")}"));
+                    DefaultLog.Debug(LF2.Func_(this, $"Try {C.Bold($"#{i + 1}")}"));
                     break;
                 }
             }

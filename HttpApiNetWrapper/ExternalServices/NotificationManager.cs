@@ -176,7 +176,7 @@ namespace HttpApiNetWrapper.ExternalServices
         throw new Exception($"Http code {code}");
 
       // start waiting for KeepAlive
-      DefaultLog.Debug($"Notification manager connected ({_notificationToken.White2()})");
+      DefaultLog.Debug($"Notification manager connected ({_notificationToken.Bold()})");
       // The loop runs on a pool thread so that Connect returns once the headers are accepted.
       ThreadPool.QueueUserWorkItem(ThreadProc);
     }
