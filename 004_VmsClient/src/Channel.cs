@@ -146,7 +146,7 @@ namespace Vms.Client
             // The new source joins the subscriber list, so it receives decoded frames and boundary
             // updates until DetachVideoSource removes it.
             var videoSource = new VideoSource(this, _dispatcher);
-            _subsribers.Add(videoSource);
+            _subscribers.Add(videoSource);
             return videoSource;
         }
 
@@ -167,7 +167,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PanTilt);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.PanTilt);
             }
         }
 
@@ -180,7 +180,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.Zoom);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.Zoom);
             }
         }
 
@@ -192,7 +192,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.Focus);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.Focus);
             }
         }
 
@@ -204,7 +204,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.AutoFocus);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.AutoFocus);
             }
         }
 
@@ -216,7 +216,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.Iris);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.Iris);
             }
         }
 
@@ -228,7 +228,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.AutoIris);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.AutoIris);
             }
         }
 
@@ -240,7 +240,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetOverWrite);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.PresetOverWrite);
             }
         }
 
@@ -252,7 +252,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetAdd);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.PresetAdd);
             }
         }
 
@@ -264,7 +264,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetRemove);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.PresetRemove);
             }
         }
 
@@ -276,7 +276,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.PresetActivate);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.PresetActivate);
             }
         }
 
@@ -288,7 +288,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.ManageTours);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.ManageTours);
             }
         }
 
@@ -300,7 +300,7 @@ namespace Vms.Client
             get
             {
                 _owner.ThreadCheck();
-                return _ptzCapabilites.HasFlag(WrapperPtzCapabilities.ControlTours);
+                return _ptzCapabilities.HasFlag(WrapperPtzCapabilities.ControlTours);
             }
         }
 
@@ -429,7 +429,7 @@ namespace Vms.Client
             _archiveBoundaries[archiveType] = archiveBoundaries;
 
             // Subscribers get their own copy of the boundary list.
-            foreach (var sub in _subsribers)
+            foreach (var sub in _subscribers)
             {
                 sub.UpdateBoundaries(archiveType, new List<Boundary>(archiveBoundaries.Values));
             }
@@ -465,7 +465,7 @@ namespace Vms.Client
         private string _title;
         private List<IPtzPreset> _ptzPresets = null;
         private List<IPtzTour> _ptzTours = null;
-        private WrapperPtzCapabilities _ptzCapabilites;
+        private WrapperPtzCapabilities _ptzCapabilities;
         private HttpApiLocation _location;
 
         private readonly VmsClient _owner;
@@ -485,7 +485,7 @@ namespace Vms.Client
         /// <summary>
         /// Переменная, используемая для записи callback пользователя.
         /// </summary>
-        private readonly List<VideoSource> _subsribers = new List<VideoSource>();
+        private readonly List<VideoSource> _subscribers = new List<VideoSource>();
         private LiveStream _liveStream = null;
         private StoredStream _storedStreamMain = null;
         /// <summary>
@@ -505,7 +505,7 @@ namespace Vms.Client
             _serverId = channelDescriptor.Server;
             _uid = channelDescriptor.Uid;
             _title = channelDescriptor.Title;
-            _ptzCapabilites = channelDescriptor.PtzCapabilites;
+            _ptzCapabilities = channelDescriptor.PtzCapabilites;
 
             // instantiate presets
             _ptzPresets = new List<IPtzPreset>();
@@ -543,7 +543,7 @@ namespace Vms.Client
             }
             _terminated = true;
             // Clearing every subscriber makes the next call stop both streams.
-            _subsribers.Clear();
+            _subscribers.Clear();
             StopIfNoSubscribers();
         }
 
@@ -555,11 +555,11 @@ namespace Vms.Client
         internal bool DetachVideoSource(VideoSource vs)
         {
             _owner.ThreadCheck();
-            if (!_subsribers.Contains(vs))
+            if (!_subscribers.Contains(vs))
             {
                 return false;
             }
-            _subsribers.Remove(vs);
+            _subscribers.Remove(vs);
             // Streams stop only when the last video source is detached.
             StopIfNoSubscribers();
             return true;
@@ -569,7 +569,7 @@ namespace Vms.Client
         /// </summary>
         private void StopIfNoSubscribers()
         {
-            if (_subsribers.Count < 1)
+            if (_subscribers.Count < 1)
             {
                 StopLiveStream();
                 StopStoredStream();
@@ -722,7 +722,7 @@ namespace Vms.Client
                     archiveBoundaries[archive] = boundary;
             }
             _archiveBoundaries[stream] = archiveBoundaries;
-            foreach (var sub in _subsribers)
+            foreach (var sub in _subscribers)
             {
                 sub.UpdateBoundaries(stream, new List<Boundary>(archiveBoundaries.Values));
             }
@@ -733,7 +733,7 @@ namespace Vms.Client
         {
             // Each subscriber gets its own args, marked expired once PushSample returns, so a
             // frame cannot be copied after its handler ends.
-            foreach (var sub in _subsribers)
+            foreach (var sub in _subscribers)
             {
                 MediaDataEventArgs args = new MediaDataEventArgs(e);
                 sub.PushSample(args);
@@ -749,7 +749,7 @@ namespace Vms.Client
             Location = channelDescriptor.Location;
             _channelDescriptor = channelDescriptor;
             _title = channelDescriptor.Title;
-            _ptzCapabilites = channelDescriptor.PtzCapabilites;
+            _ptzCapabilities = channelDescriptor.PtzCapabilites;
             _ptzPresets.Clear();
             foreach (var preset in _channelDescriptor.PtzPresets)
             {
