@@ -70,7 +70,7 @@ namespace Vms.Controls
             if (handler != null) handler(this, e);
         }
 
-        #region Constructor, Destuctor
+        #region Constructor, Destructor
 
         public VideoPresenter()
         {
@@ -408,9 +408,9 @@ namespace Vms.Controls
                     var data = cpuImage.Map(MapOptions.Read);
                     // Assumes 4 bytes per pixel and a tightly packed mapped stride. For example,
                     // 640x480 gives 1,228,800 bytes.
-                    var size2 = ((int)image.Size.Width * (int)image.Size.Height) * 4;
-                    var bytes = new byte[size2];
-                    Marshal.Copy(data.DataPointer, bytes, 0, size2);
+                    var byteCount = ((int)image.Size.Width * (int)image.Size.Height) * 4;
+                    var bytes = new byte[byteCount];
+                    Marshal.Copy(data.DataPointer, bytes, 0, byteCount);
                     cpuImage.Unmap();
 
                     return bytes;
@@ -539,12 +539,12 @@ namespace Vms.Controls
                 // Clamps values taken from a drag that left the control's bounds.
                 if (panSqr > 1)
                 {
-                    args.Pan = (args.Pan > 0) ? (float)1 : (float)-1;
+                    args.Pan = (args.Pan > 0) ? 1f : -1f;
                 }
 
                 if (tiltSqr > 1)
                 {
-                    args.Tilt =  (args.Tilt > 0) ? (float)1 : (float)-1;
+                    args.Tilt =  (args.Tilt > 0) ? 1f : -1f;
                 }
 
                 // Treats a radius of 0.1 around the centre as stop, with zero output. Squared
