@@ -404,7 +404,6 @@ namespace Vms.Client
 
             List<Range> ranges = new List<Range>();
             BoundaryMap archiveBoundaries = new Dictionary<Archive, Boundary>();
-            DateTime epoch = UnixTime.Epoch;
 
 
             IChannelEx wrapperChannel = GetWrapperChannel();
@@ -440,8 +439,8 @@ namespace Vms.Client
                 // 1970-01-02 00:00 UTC.
                 ranges.Add(new Range
                 {
-                    From = epoch.AddMilliseconds(boundary.Value.From),
-                    To = epoch.AddMilliseconds(boundary.Value.To)
+                    From = UnixTime.Epoch.AddMilliseconds(boundary.Value.From),
+                    To = UnixTime.Epoch.AddMilliseconds(boundary.Value.To)
                 });
             }
             // Dictionary order is not defined, so the ranges are sorted by start time before they
@@ -804,10 +803,9 @@ namespace Vms.Client
                     streamType = StreamType.Edge;
                     break;
             }
-            DateTime EpochTime = UnixTime.Epoch;
             // Local times are converted to UTC before turning into epoch milliseconds.
-            long ThisTimeFrom = (long)(exportDescription.From.ToUniversalTime() - EpochTime).TotalMilliseconds;
-            long ThisTimeTo = (long)(exportDescription.To.ToUniversalTime() - EpochTime).TotalMilliseconds;
+            long ThisTimeFrom = (long)(exportDescription.From.ToUniversalTime() - UnixTime.Epoch).TotalMilliseconds;
+            long ThisTimeTo = (long)(exportDescription.To.ToUniversalTime() - UnixTime.Epoch).TotalMilliseconds;
 
 
             return await GetWrapperChannel().CreateExportSessionAsync((int)streamType, ThisTimeFrom, ThisTimeTo, (int)exportDescription.VideoContainerType, (int)exportDescription.AudioStreamType, (int)exportDescription.ResolutionType, (int)exportDescription.VideoFormat, exportDescription.SubtitlesDescription.TextFormat,
@@ -859,13 +857,12 @@ namespace Vms.Client
             {
                 sortOrderNative = "newerFirst";
             }
-            DateTime EpochTime = UnixTime.Epoch;
             // Server values beyond DateTime.MaxValue are clamped to it, so AddMilliseconds does
             // not throw.
-            double maxMilliseconds = DateTime.MaxValue.Subtract(EpochTime).TotalMilliseconds;
+            double maxMilliseconds = DateTime.MaxValue.Subtract(UnixTime.Epoch).TotalMilliseconds;
             List<Bookmark> result = new List<Bookmark>();
 
-            IEnumerable<HttpApiNetWrapper.HttpApiObjects.Bookmark> bookmarks = await GetWrapperChannel().GetBookmarksAsync((long)(from.ToUniversalTime() - EpochTime).TotalMilliseconds, (long)(to.ToUniversalTime() - EpochTime).TotalMilliseconds, sortOrderNative, limit);
+            IEnumerable<HttpApiNetWrapper.HttpApiObjects.Bookmark> bookmarks = await GetWrapperChannel().GetBookmarksAsync((long)(from.ToUniversalTime() - UnixTime.Epoch).TotalMilliseconds, (long)(to.ToUniversalTime() - UnixTime.Epoch).TotalMilliseconds, sortOrderNative, limit);
             if (bookmarks != null)
             {
                 foreach (var bookmark in bookmarks)
@@ -898,8 +895,8 @@ namespace Vms.Client
                             Id = bookmark.Id,
                             Channel = this,
                             Title = bookmark.Title,
-                            From = bookmark.From > maxMilliseconds ? DateTime.MaxValue : EpochTime.AddMilliseconds(bookmark.From),
-                            To = bookmark.To > maxMilliseconds ? DateTime.MaxValue : EpochTime.AddMilliseconds(bookmark.To),
+                            From = bookmark.From > maxMilliseconds ? DateTime.MaxValue : UnixTime.Epoch.AddMilliseconds(bookmark.From),
+                            To = bookmark.To > maxMilliseconds ? DateTime.MaxValue : UnixTime.Epoch.AddMilliseconds(bookmark.To),
                             Severity = severityNative
                         });
                     }

@@ -181,7 +181,6 @@ namespace Vms.Client
             // Boundaries from the live stream are ignored; only archive ranges are kept.
             if(stream == HttpApiNetWrapper.HttpApiObjects.Streams.Primary)
             { 
-                var epoch = UnixTime.Epoch;
 
                 List<Range> ranges = new List<Range>();
 
@@ -189,8 +188,8 @@ namespace Vms.Client
                 {
                     ranges.Add(new Common.Range
                     {
-                        From = epoch.AddMilliseconds(boundary.From),
-                        To = epoch.AddMilliseconds(boundary.To)
+                        From = UnixTime.Epoch.AddMilliseconds(boundary.From),
+                        To = UnixTime.Epoch.AddMilliseconds(boundary.To)
                     });
                 }
 
